@@ -11,12 +11,12 @@ namespace NestingExpert.AddIn.Licensing
             switch (r.Outcome)
             {
                 // Each known outcome maps to its own localized message.
-                case ActivationOutcome.Active: return Loc.T("Lic_ActivatedOk");
+                case ActivationOutcome.Ok: return Loc.T("Lic_ActivatedOk");
                 case ActivationOutcome.KeyTooShort: return Loc.T("Lic_KeyTooShort");
                 case ActivationOutcome.KeyNotFound: return Loc.T("Lic_KeyNotFound");
-                case ActivationOutcome.NoSeatsAvailable: return Loc.T("Lic_NoSeat");
+                case ActivationOutcome.NoSeat: return Loc.T("Lic_NoSeat");
                 case ActivationOutcome.Suspended: return Loc.T("Lic_Suspended");
-                case ActivationOutcome.TooManyAttempts: return Loc.T("Lic_TooMany");
+                case ActivationOutcome.TooMany: return Loc.T("Lic_TooMany");
                 case ActivationOutcome.ServerDown: return Loc.T("Lic_ServerDown");
                 case ActivationOutcome.Timeout: return Loc.T("Lic_Timeout");
                 case ActivationOutcome.NoNetwork: return Loc.T("Lic_NoNetwork");

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using NestingExpert.Core.Cost;
 using NestingExpert.Core.Dxf;
-using NestingExpert.Core.Excel;
 
 namespace NestingExpert.Core.Settings
 {

@@ -62,8 +62,8 @@ namespace NestingExpert.AddIn.UI
 
             root.Controls.Add(Group(Core.Localization.Loc.T("Grp_Gaps"), Rows(
                 Row(Core.Localization.Loc.T("Fld_Tool"), _tool),
-                Row(Core.Localization.Loc.T(""), _gapX),
-                Row(Core.Localization.Loc.T(""), _gapY),
+                Row(Core.Localization.Loc.T("Rep_GapX"), _gapX),
+                Row(Core.Localization.Loc.T("Rep_GapY"), _gapY),
                 Only(Hint(Core.Localization.Loc.T("Hint_Gaps"))))));
 
             var m2 = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
@@ -255,7 +255,7 @@ namespace NestingExpert.AddIn.UI
             Isaretle(_mB, girilen.MarginBottomMm, olacak.MarginBottomMm);
             Isaretle(_mT, girilen.MarginTopMm, olacak.MarginTopMm);
 
-            if (notlar.Count == 0) { _notes.ForeColor = Calvedor.Sw.Ui.UiColor.Ok; _notes.Text = Core.Localization.Loc.T(""); return; }
+            if (notlar.Count == 0) { _notes.ForeColor = Calvedor.Sw.Ui.UiColor.Ok; _notes.Text = Core.Localization.Loc.T("Chk_AllGood"); return; }
             _notes.ForeColor = Calvedor.Sw.Ui.UiColor.Warn;
             _notes.Text = "! " + string.Join("\r\n! ", notlar) + "\r\n" + Core.Localization.Loc.T("Chk_Marked");
         }

@@ -523,7 +523,7 @@ namespace NestingExpert.Cli
                 // The file names are taken in layout order, so DxfFiles must return at least one
                 // name per layout, in the same order.
                 string f = Path.Combine(dir, files[n++]);
-                DxfWriter.Write(f, input, moldMode: true);
+                DxfWriter.Write(f, input, withLabels: true);
                 Info("DXF: " + f);
             }
         }

@@ -49,6 +49,9 @@ namespace NestingExpert.Tests
             return Convert.ToBase64String(json) + "." + Convert.ToBase64String(s.GenerateSignature());
         }
 
+        /// <summary>Bir belgenin imzasi baska bir belgenin govdesine takilmis: imza tutmaz.</summary>
+        public string Sahte() => Belge(a => a["seats"] = 99).Split('.')[0] + "." + Belge().Split('.')[1];
+
         private sealed class TestUrunu : IProductIdentity
         {
             public string FingerprintSalt => "test-salt";

@@ -16,11 +16,7 @@ namespace NestingExpert.Tests
                 Assert.Null(neden);
                 Assert.Equal("ABCD-EFGH-JKLM-NPQR", b.ActivationIdDisplay);
 
-                string dogru = kit.Belge();
-                string sahte = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(
-                    System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(dogru.Split('.')[0])).Replace("online", "offline")))
-                    + "." + dogru.Split('.')[1];
-                Assert.Null(LicenseBlobReader.Read(sahte, out neden));
+                Assert.Null(LicenseBlobReader.Read(kit.Sahte(), out neden));
                 Assert.Equal("imza", neden);
 
                 Assert.Null(LicenseBlobReader.Read(kit.Belge(a => a["product"] = "GLB Expert"), out neden));

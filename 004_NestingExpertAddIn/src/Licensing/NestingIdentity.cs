@@ -20,6 +20,10 @@ namespace NestingExpert.AddIn.Licensing
         }
 
         public string Name { get { return "Nesting Expert"; } }
+        public string DisplayName { get { return Product.Name; } }
+        public string KeyProductName { get { return "NestingExpert"; } }
+        /// <summary>MachineFingerprint.Sifirla Calvedor.Licensing'e ic; buradan sifirlanamaz.</summary>
+        public bool CanResetFingerprint { get { return false; } }
 
         // Sunucunun public anahtari (64 hex, 32 bayt); imza dogrulamasi buna baglidir.
         public string ServerPublicKeyHex

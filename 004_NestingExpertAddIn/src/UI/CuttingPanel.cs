@@ -284,7 +284,7 @@ namespace NestingExpert.AddIn.UI
         private static Control Rows(params Control[] rows)
         {
             // Satırlar yukarıdan aşağıya dizilir.
-            var p = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false, Dock = DockStyle.Fill };
+            var p = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false };
             foreach (var r in rows) p.Controls.Add(r);   // sıra = çağrı sırası, korunuyor
             return p;
         }
@@ -294,6 +294,7 @@ namespace NestingExpert.AddIn.UI
                 Padding = new Padding(10, 6, 10, 10), Width = 600, Margin = new Padding(0, 0, 0, 10),
                 ForeColor = Calvedor.Sw.Ui.UiColor.Text, Font = Calvedor.Sw.Ui.UiFont.Bold };
             ic.Font = Calvedor.Sw.Ui.UiFont.Base; ic.ForeColor = Calvedor.Sw.Ui.UiColor.Text;
+            ic.Location = g.DisplayRectangle.Location;   // yerlesik degil: Mono'da Fill cocuklu GroupBox her yerlesimde buyuyor
             g.Controls.Add(ic);
             return g;
         }

@@ -620,7 +620,7 @@ namespace NestingExpert.AddIn.UI
                         Bridges = _job.Cutting?.Bridges,
                         Layers = _settings.Output.Layers
                     },
-                    writeLabels: _settings.Output.DxfLabels);
+                    withLabels: _settings.Output.DxfLabels);
                 i++;
             }
             Gate.CiktiYazildi();

@@ -32,8 +32,8 @@ namespace NestingExpert.AddIn.UI
             // used directly as the index.
             _dil.Items.AddRange(new object[] {
                 new DilOge(Loc.Lang.Auto, Loc.T("Lang_Auto")),
-                new DilOge(Loc.Lang.En, Loc.T("Lang_En")),
-                new DilOge(Loc.Lang.Tr, Loc.T("Lang_Tr")) });
+                new DilOge(Loc.Lang.English, Loc.T("Lang_En")),
+                new DilOge(Loc.Lang.Turkish, Loc.T("Lang_Tr")) });
             _dil.SelectedIndex = (int)_ayar.Language;
             var satirDil = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 40,
                 WrapContents = false, Padding = new Padding(12, 8, 0, 0),

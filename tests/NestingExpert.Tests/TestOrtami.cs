@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Calvedor.Licensing;
+
+namespace NestingExpert.Tests
+{
+    /// <summary>Testlerin ortak ortami: kullanicinin ayar ve veri klasorleri gecici bir klasore,
+    /// deneme sayaci gecici depolara alinir.</summary>
+    internal static class Ortam
+    {
+        private static string _kok;
+
+        public static string Hazirla()
+        {
+            if (_kok != null) return _kok;
+            _kok = Path.Combine(Path.GetTempPath(), "nex-test-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_kok, "config"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_kok, "data"));
+            return _kok;
+        }
+
+        /// <summary>Bos, gecici depolu yeni bir deneme sayaci; eski kaynak verilen klasorde.</summary>
+        public static TrialCounter YeniSayac(string eskiKlasor = null, List<string> tani = null) => YeniSayac(out _, eskiKlasor, tani);
+
+        public static TrialCounter YeniSayac(out string k, string eskiKlasor = null, List<string> tani = null)
+        {
+            k = Path.Combine(Hazirla(), "trial-" + Guid.NewGuid().ToString("N"));
+            var sayac = new TrialCounter(new ILegacyTrialSource[] { new NestingExpert.AddIn.Licensing.NestingLegacyTrial(eskiKlasor ?? Path.Combine(k, "legacy"), false) },
+                s => tani?.Add(s), Path.Combine(k, "common"), Path.Combine(k, "local"));
+            NestingExpert.AddIn.Licensing.Trial.TestSayaci(sayac);
+            return sayac;
+        }
+
+        public static IEnumerable<T> Denetimler<T>(Control kok) where T : Control =>
+            kok.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(Denetimler<T>(c)));
+
+        /// <summary>Pencere olaylarini kosul saglanana (en fazla 10 sn) dek isler.</summary>
+        public static bool Bekle(Func<bool> kosul)
+        {
+            var bitis = DateTime.UtcNow.AddSeconds(10);
+            while (!kosul() && DateTime.UtcNow < bitis) { Application.DoEvents(); Thread.Sleep(20); }
+            return kosul();
+        }
+    }
+
+    /// <summary>127.0.0.1 uzerinde, her istege verilen islevle yanit veren kucuk HTTP sunucu.</summary>
+    internal sealed class YerelSunucu : IDisposable
+    {
+        private readonly HttpListener _dinleyici = new HttpListener();
+        public readonly string Adres;
+        public readonly List<string> Yollar = new List<string>();
+
+        public YerelSunucu(Func<string, (int Durum, string Govde)> yanit)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            Adres = "http://127.0.0.1:" + port + "/";
+            _dinleyici.Prefixes.Add(Adres);
+            _dinleyici.Start();
+            new Thread(() =>
+            {
+                while (_dinleyici.IsListening)
+                {
+                    try
+                    {
+                        var c = _dinleyici.GetContext();
+                        lock (Yollar) Yollar.Add(c.Request.Url.AbsolutePath);
+                        var (durum, govde) = yanit(c.Request.Url.AbsolutePath);
+                        byte[] b = Encoding.UTF8.GetBytes(govde ?? "");
+                        c.Response.StatusCode = durum;
+                        c.Response.ContentType = "application/json";
+                        c.Response.OutputStream.Write(b, 0, b.Length);
+                        c.Response.Close();
+                    }
+                    catch { }
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>Kullanilmayan bir adres: baglanti reddedilir.</summary>
+        public static string KapaliAdres()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return "http://127.0.0.1:" + port + "/";
+        }
+
+        public void Dispose() { try { _dinleyici.Stop(); _dinleyici.Close(); } catch { } }
+    }
+}

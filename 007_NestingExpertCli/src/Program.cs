@@ -426,9 +426,9 @@ namespace NestingExpert.Cli
                 // so 3050x2050 matches 3050.3x2049.8.
                 bool haveType = System.Linq.Enumerable.Any(settings.Sheets,
                     x => Math.Abs(x.WidthMm - s.WidthMm) < 0.5 && Math.Abs(x.HeightMm - s.HeightMm) < 0.5);
-                // Each missing sheet is inserted at index 0, so with several missing sheets the
+                // Each missing sheet gets an Id of its own and is inserted at index 0, so with several missing sheets the
                 // last one in the job ends up first.
-                if (!haveType) settings.Sheets.Insert(0, s);
+                if (!haveType) { s.Id = settings.Sheets.Max(x => x.Id) + 1; settings.Sheets.Insert(0, s); }
             }
             // The job's cutting settings replace the loaded ones only when the job carries any.
             if (job.Cutting != null) settings.Cutting = job.Cutting;

@@ -20,7 +20,7 @@ namespace NestingExpert.Tests
         public static string Hazirla()
         {
             if (_kok != null) return _kok;
-            _kok = Path.Combine(Path.GetTempPath(), "nex-test-" + Guid.NewGuid().ToString("N"));
+            _kok = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "nex-test-" + Guid.NewGuid().ToString("N"))).FullName;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_kok, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_kok, "data"));
             return _kok;

@@ -39,7 +39,7 @@ namespace Calvedor.Sw.Ui
     }
 
     /// <summary>Pencere stili: Prepare denetimler eklenmeden once yazi tipini, konumu ve
-    /// olceklemeyi kurar ve yerlesimi askiya alir; Apply eklendikten sonra dugmeleri bicimler
+    /// olceklemeyi kurar ve yerlesimi askiya alir; Apply eklendikten sonra dugmeleri ve sayi kutularini bicimler
     /// ve yerlesimi bir kez calistirir.</summary>
     public static class DialogStyle
     {
@@ -59,6 +59,8 @@ namespace Calvedor.Sw.Ui
             form.ResumeLayout(true);
         }
 
+        private static readonly bool MonoMu = Type.GetType("Mono.Runtime") != null;
+
         private static void Dugmeler(Control kok)
         {
             foreach (Control c in kok.Controls)
@@ -68,6 +70,8 @@ namespace Calvedor.Sw.Ui
                     b.FlatStyle = FlatStyle.System;
                     b.UseMnemonic = false;
                 }
+                // Mono'nun WinForms'u saga yaslanmis sayi kutusunun metnini hic cizmez.
+                else if (c is NumericUpDown n && MonoMu) n.TextAlign = HorizontalAlignment.Left;
                 Dugmeler(c);
             }
         }

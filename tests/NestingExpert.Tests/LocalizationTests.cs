@@ -46,6 +46,8 @@ namespace NestingExpert.Tests
             Assert.Equal("tr", Loc.Code);
             Loc.Set(Loc.Lang.Auto, "Turkish");
             Assert.Equal("Levhalar", Loc.T("Tab_Sheets"));
+            Loc.Set(Loc.Lang.Auto);                      // ayarlar okunurken SOLIDWORKS dili korunur
+            Assert.Equal("tr", Loc.Code);
             Loc.Set(Loc.Lang.Auto, "English");
             Assert.Equal("Sheets", Loc.T("Tab_Sheets"));
             Assert.Equal("!!Yok_Boyle!!", Loc.T("Yok_Boyle"));

@@ -41,6 +41,27 @@ namespace NestingExpert.Tests
         public static IEnumerable<T> Denetimler<T>(Control kok) where T : Control =>
             kok.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(Denetimler<T>(c)));
 
+        /// <summary>Islemi calistirir; bu sirada acilan her pencereyi (ileti kutulari dahil) yanitla'ya verir,
+        /// o da pencereyi kapatir. Acilan pencereler sirayla doner.</summary>
+        public static List<Form> Pencerelerle(Action islem, Action<Form> yanitla)
+        {
+            var gorulen = new List<Form>();
+            var zamanlayici = new System.Windows.Forms.Timer { Interval = 100 };
+            zamanlayici.Tick += (s, e) =>
+            {
+                foreach (var f in Application.OpenForms.Cast<Form>().ToList())
+                    if (f.Visible && !gorulen.Contains(f)) { gorulen.Add(f); yanitla(f); }
+            };
+            zamanlayici.Start();
+            try { islem(); }
+            finally { zamanlayici.Stop(); zamanlayici.Dispose(); }
+            return gorulen;
+        }
+
+        /// <summary>Ileti kutusunda verilen dugmeye basar.</summary>
+        public static void Bas(Form kutu, string dugme) =>
+            Denetimler<Button>(kutu).First(b => b.Text.Replace("&", "") == dugme).PerformClick();
+
         /// <summary>Pencere olaylarini kosul saglanana (en fazla 10 sn) dek isler.</summary>
         public static bool Bekle(Func<bool> kosul)
         {

@@ -30,6 +30,7 @@ namespace NestingExpert.Core.Localization
             new ResourceManager(ResourceBaseName, typeof(Loc).Assembly);
 
         private static Lang _selection = Lang.Auto;
+        private static string _swLanguage;
 
         public static string Code => Core.Culture.TwoLetterISOLanguageName;
 
@@ -38,10 +39,11 @@ namespace NestingExpert.Core.Localization
 
         /// <summary>Dil seçimini uygular. English/Turkish doğrudan o kültürü
         /// kullanır; Auto önce swLanguage'ı, sonra Windows arayüz dilini eşler,
-        /// ikisi de tanınmazsa "en".</summary>
+        /// ikisi de tanınmazsa "en". swLanguage verilmezse son verilen SolidWorks dili kullanılır.</summary>
         public static void Set(Lang selection, string swLanguage = null)
         {
             _selection = selection;
+            swLanguage = _swLanguage = swLanguage ?? _swLanguage;
             if (selection == Lang.English) { Core.UseCulture("en"); return; }
             if (selection == Lang.Turkish) { Core.UseCulture("tr"); return; }
             Core.UseCulture(MapName(swLanguage) ?? MapName(CultureInfo.CurrentUICulture.Name) ?? "en");

@@ -23,7 +23,7 @@ namespace NestingExpert.Tests
         [InlineData(503, "bad gateway", ActivationOutcome.ServerDown, null)]
         [InlineData(400, "{\"detail\":\"key has a typo\"}", ActivationOutcome.ServerMessage, "key has a typo")]
         [InlineData(200, "{\"status\":\"ok\"}", ActivationOutcome.BadResponse, null)]
-        public void StatusesMapToOutcomes(int durum, string govde, ActivationOutcome sonuc, string metin)
+        public void StatusesMapToOutcomes(int durum, string govde, ActivationOutcome sonuc, string? metin)
         {
             using (var sunucu = new YerelSunucu(y => (durum, govde)))
             {
@@ -57,7 +57,7 @@ namespace NestingExpert.Tests
                 "{\"last_validated_utc\":\"" + DateTime.UtcNow.AddDays(-gunOnce).ToString("o") + "\",\"last_seen_utc\":\"" + DateTime.UtcNow.ToString("o") + "\"}");
 
         [Fact]
-        public void RevalidationWaitsThreeDaysSkipsOfflineAndStoresAFreshBlob()
+        public async System.Threading.Tasks.Task RevalidationWaitsThreeDaysSkipsOfflineAndStoresAFreshBlob()
         {
             string taze = _kit.Belge(a => a["jti"] = "taze");
             using (var sunucu = new YerelSunucu(y => (200, "{\"license_blob\":\"" + taze + "\"}")))
@@ -67,11 +67,11 @@ namespace NestingExpert.Tests
                 Assert.True(LicenseStore.Kaydet(eski, out _));
 
                 DogrulamaTarihi(2);
-                ActivationClient.DogrulamaGerekiyorsaAsync().Wait();
+                await ActivationClient.DogrulamaGerekiyorsaAsync();
                 Assert.Empty(sunucu.Yollar);
 
                 DogrulamaTarihi(4);
-                ActivationClient.DogrulamaGerekiyorsaAsync().Wait();
+                await ActivationClient.DogrulamaGerekiyorsaAsync();
                 Assert.Equal(new[] { "/validate" }, sunucu.Yollar);
                 Assert.Equal("taze", LicenseStore.Current().Blob.Jti);
                 Assert.Equal(0, LicenseStore.Current().DaysSinceValidation);
@@ -79,7 +79,7 @@ namespace NestingExpert.Tests
                 LicenseStore.Sil();
                 Assert.True(LicenseStore.Kaydet(_kit.Belge(a => { a["mode"] = "offline"; a["iat"] = DateTime.UtcNow.ToString("o"); }), out _));
                 DogrulamaTarihi(30);
-                ActivationClient.DogrulamaGerekiyorsaAsync().Wait();
+                await ActivationClient.DogrulamaGerekiyorsaAsync();
                 Assert.Single(sunucu.Yollar);
             }
         }

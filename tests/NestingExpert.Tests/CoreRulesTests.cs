@@ -153,4 +153,53 @@ namespace NestingExpert.Tests
             Assert.Equal("cozucu yok", r.Error);
         }
     }
+
+    public class ProjectAndImportTests
+    {
+        [Fact]
+        public void DxfImportReadsTheOutlineAndHolesAndRefusesTwoParts()
+        {
+            string klasor = Ortam.Hazirla(), tek = System.IO.Path.Combine(klasor, "flans.dxf"), iki = System.IO.Path.Combine(klasor, "iki.dxf");
+            string Kare(double x, double y, double a) =>
+                $"0\nLWPOLYLINE\n8\n0\n90\n4\n70\n1\n10\n{x}\n20\n{y}\n10\n{x + a}\n20\n{y}\n10\n{x + a}\n20\n{y + a}\n10\n{x}\n20\n{y + a}\n";
+            System.IO.File.WriteAllText(tek, "0\nSECTION\n2\nENTITIES\n" + Kare(100, 100, 200) + "0\nCIRCLE\n8\n0\n10\n200\n20\n200\n40\n25\n"
+                + "0\nTEXT\n8\n0\n1\nflans\n0\nENDSEC\n0\nEOF\n");
+            // L bicimli parcanin kolu icindeki kutu deligi degil, ikinci bir parca.
+            System.IO.File.WriteAllText(iki, "0\nSECTION\n2\nENTITIES\n0\nLWPOLYLINE\n90\n6\n70\n1\n10\n0\n20\n0\n10\n300\n20\n0\n10\n300\n20\n100\n"
+                + "10\n100\n20\n100\n10\n100\n20\n300\n10\n0\n20\n300\n" + Kare(200, 200, 50) + "0\nENDSEC\n0\nEOF\n");
+
+            var r = NestingExpert.Core.Dxf.DxfPartImport.Read(tek, 7);
+            Assert.Null(r.Error);
+            Assert.Equal("flans", r.Part.Name);
+            Assert.Equal(7, r.Part.Id);
+            Assert.Equal(200, r.Part.OuterContour.Max(p => p.X), 3);
+            Assert.Equal(0, r.Part.OuterContour.Min(p => p.X), 3);
+            Assert.Equal(75, r.Holes.Single().Min(p => p.X), 1);
+            Assert.Single(r.Warnings);
+
+            var hata = NestingExpert.Core.Dxf.DxfPartImport.Read(iki, 8);
+            Assert.Null(hata.Part);
+            Assert.Equal(NestingExpert.Core.Localization.Loc.F("Imp_Failed", "iki", NestingExpert.Core.Localization.Loc.T("Imp_MultipleParts")), hata.Error);
+        }
+
+        [Fact]
+        public void ProjectKeepsJobResultAndHolesAndRefusesANewerSchema()
+        {
+            string yol = System.IO.Path.Combine(Ortam.Hazirla(), "is.nexproj");
+            var job = SolverTests.IkiMalzeme();
+            var sonuc = MaterialSolver.Run(job).Result;
+            var delikler = new Dictionary<int, List<List<Point2>>> { [0] = new List<List<Point2>> { new List<Point2> { new Point2(1, 1), new Point2(2, 1), new Point2(2, 2) } } };
+            new NestingExpert.Core.Settings.NestProject { Job = job, Result = sonuc, Holes = delikler }.Save(yol);
+
+            var p = NestingExpert.Core.Settings.NestProject.Load(yol);
+            Assert.Equal(job.Parts.Select(x => x.Quantity), p.Job.Parts.Select(x => x.Quantity));
+            Assert.Equal(sonuc.Layouts.Sum(l => l.Placements.Count), p.Result.Layouts.Sum(l => l.Placements.Count));
+            Assert.Equal("Slv_TooLarge", p.Result.Unplaced.Single(u => u.PartId == 3).ReasonCode);
+            Assert.Equal(3, p.Holes[0][0].Count);
+
+            System.IO.File.WriteAllText(yol, System.IO.File.ReadAllText(yol).Replace("\"schema_version\": 1,\n  \"job\"", "\"schema_version\": 2,\n  \"job\""));
+            var ex = Assert.Throws<System.IO.InvalidDataException>(() => NestingExpert.Core.Settings.NestProject.Load(yol));
+            Assert.Equal(NestingExpert.Core.Localization.Loc.T("Prj_TooNew"), ex.Message);
+        }
+    }
 }

@@ -111,6 +111,24 @@ namespace NestingExpert.Tests
             }
         }
 
+        [Fact]
+        public void NexUiOpensTheAddinWindowsByName()
+        {
+            foreach (var ad in new[] { "settings", "license", "about" })
+            {
+                using (var p = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "nex.exe"), "--ui " + ad)
+                       { UseShellExecute = false }))
+                {
+                    // Pencere acik kaldikca surec bitmez.
+                    Assert.False(p.WaitForExit(2000), ad);
+                    p.Kill();
+                }
+            }
+            var yanlis = Nex(AppDomain.CurrentDomain.BaseDirectory, "--ui", "kapak");
+            Assert.Equal(2, yanlis.Kod);
+            Assert.Contains("Bilinmeyen pencere: kapak", yanlis.Cikti);
+        }
+
         static (int Kod, string Cikti) Nex(string klasor, params string[] argumanlar)
         {
             var psi = new ProcessStartInfo(Path.Combine(klasor, "nex.exe"), string.Join(" ", argumanlar.Select(a => "\"" + a + "\"")))
@@ -135,7 +153,10 @@ namespace NestingExpert.Tests
             File.WriteAllText(eksik, JsonContract.ToJson(IkiMalzeme()));
             File.WriteAllText(bozuk, "{\"parts\": [");
 
-            var r = Nex(bin, "--job", tam);
+            var r = Nex(bin, "--help");
+            Assert.Equal(0, r.Kod);
+            Assert.Contains("nex — Nesting Expert komut satiri", r.Cikti);
+            r = Nex(bin, "--job", tam);
             Assert.Equal(0, r.Kod);
             Assert.Contains("yerlesen     : 12 / 12", r.Cikti);
             r = Nex(bin, "--job", eksik);

@@ -234,7 +234,8 @@ namespace NestingExpert.AddIn.UI
                 return;
             }
             var culture = System.Globalization.CultureInfo.CurrentCulture;
-            if (PriceText.TryParse(e.FormattedValue as string, culture, out _, out var notu))
+            // Mono dogrulamaya PriceCell'in cozdugu tutari (long) verir; o zaten gecerlidir.
+            if (e.FormattedValue is long || PriceText.TryParse(e.FormattedValue as string, culture, out _, out var notu))
             {
                 _sheets.Rows[e.RowIndex].ErrorText = "";
                 return;

@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using NestingExpert.AddIn.Licensing;
+using NestingExpert.AddIn.UI;
+using NestingExpert.Core.Contract;
+using NestingExpert.Core.Localization;
+using NestingExpert.Core.Settings;
+using Xunit;
+
+namespace NestingExpert.Tests
+{
+    public class NestWindowTests : IDisposable
+    {
+        private readonly LicenseKit _kit = new LicenseKit();
+        private readonly string _cikti = Directory.CreateDirectory(Path.Combine(Ortam.Hazirla(), "cikti-" + Guid.NewGuid().ToString("N"))).FullName;
+        private readonly NestDialog _pencere;
+
+        public NestWindowTests()
+        {
+            Loc.Set(Loc.Lang.English);
+            var job = SolverTests.IkiMalzeme();
+            var ayar = new NestSettings { Sheets = job.Sheets, Cutting = job.Cutting, Output = { Folder = _cikti } };
+            _pencere = new NestDialog(job, ayar)
+            {
+                Holes = new Dictionary<int, List<List<Point2>>> { [0] = new List<List<Point2>>
+                    { new List<Point2> { new Point2(50, 50), new Point2(80, 50), new Point2(80, 80), new Point2(50, 80) } } },
+            };
+            _pencere.Show();
+        }
+
+        public void Dispose()
+        {
+            _pencere.Dispose();
+            _kit.Dispose();
+        }
+
+        private T Bul<T>(Func<T, bool> kosul) where T : Control => Ortam.Denetimler<T>(_pencere).Single(kosul);
+        private Button Dugme(string anahtar) => Bul<Button>(b => b.Text == Loc.T(anahtar));
+        private DataGridView Parcalar => Bul<DataGridView>(g => !g.AllowUserToAddRows);
+        private string Durum => Bul<Label>(l => l.Padding == new Padding(12, 0, 12, 0)).Text;
+
+        [Fact]
+        public void NestsTheIncludedPartsTimesTheOrderSetsAndShowsEachSheet()
+        {
+            Parcalar.Rows[3].Cells[0].Value = false;                      // 1500 mm'lik parca dahil degil
+            Bul<NumericUpDown>(n => n.Maximum == 9999).Value = 2;
+            Dugme("Btn_Nest").PerformClick();
+
+            var levhalar = Bul<ComboBox>(c => c.DropDownStyle == ComboBoxStyle.DropDownList && c.Width == 160);
+            Assert.True(levhalar.Items.Count > 1);
+            Assert.StartsWith(Loc.F("Kpi_Sheets", levhalar.Items.Count), Bul<Label>(l => l.Font.Size == 12f).Text);
+            Assert.Contains(" / 40 ", Bul<Label>(l => l.Font.Size == 12f).Text);   // (10 + 8 + 2) x 2
+            // Stok yetmedi; dahil edilmeyen 3 numara listede yok, yerlesmeyen coze DXF yazilmaz.
+            Assert.StartsWith(Loc.T("Msg_Unplaced") + "0 x", Durum);
+            Assert.Contains(Loc.T("Slv_NoStock"), Durum);
+            Assert.DoesNotContain("3 x", Durum);
+            Assert.False(Dugme("Btn_Dxf").Enabled);
+
+            Parcalar.CurrentCell = Parcalar.Rows[0].Cells[1];
+            Dugme("Btn_Capacity").PerformClick();
+            Assert.StartsWith(Loc.F("Msg_CapacityRowCost", "", 8, "").Split(':')[0], Durum.Replace("iki-malzeme", ""));
+        }
+
+        [Fact]
+        public void WritesDxfThenPdfAndCsvEachCountedUntilTheTrialIsUsedUp()
+        {
+            var sayac = Ortam.YeniSayac();
+            Parcalar.Rows[1].Cells[0].Value = false;
+            Parcalar.Rows[3].Cells[0].Value = false;
+            Dugme("Btn_Nest").PerformClick();
+
+            Dugme("Btn_Dxf").PerformClick();
+            var dxf = Directory.GetFiles(_cikti, "*.dxf");
+            Assert.Equal(Bul<ComboBox>(c => c.Width == 160).Items.Count, dxf.Length);
+            Assert.Contains("NEST_INNER", File.ReadAllText(dxf.OrderBy(f => f).First()));
+            Assert.StartsWith(Loc.F("Msg_DxfWritten", dxf.Length, _cikti), Durum);
+            Assert.Equal(1, sayac.Used);
+
+            Dugme("Btn_Report").PerformClick();
+            Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(_cikti, "iki-malzeme_kesim-raporu.pdf")));
+            Assert.Contains(Loc.T("Rep_CutLength"), File.ReadAllText(Path.Combine(_cikti, "iki-malzeme_kesim-raporu.csv")));
+            Assert.Equal(2, sayac.Used);
+
+            sayac.RecordSuccessfulOutput(); sayac.RecordSuccessfulOutput(); sayac.RecordSuccessfulOutput();
+            Dugme("Btn_Nest").PerformClick();
+            Assert.False(Dugme("Btn_Dxf").Enabled);
+            Assert.False(Dugme("Btn_Report").Enabled);
+            Assert.Equal(Loc.F("Gate_TrialCountUp", 5, "https://vendor.example"), Durum);
+        }
+
+        [Fact]
+        public void SheetsTabPastesATableAndRefusesABadPrice()
+        {
+            var levhalar = Bul<DataGridView>(g => g.AllowUserToAddRows);
+            int once = levhalar.Rows.Count;
+            Clipboard.SetText("Label\tWidth\tHeight\n3000x1500\t3000\t1500\t3\tDKP\t4,000.50\t\t7\nbroken\tx\n");
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(levhalar, new object[] { new KeyEventArgs(Keys.Control | Keys.V) });
+            Assert.Equal(once + 1, levhalar.Rows.Count);
+            Assert.Equal("3000x1500", levhalar.Rows[once - 1].Cells[0].Value);
+            Assert.Equal(400050L, levhalar.Rows[once - 1].Cells[5].Value);
+            Assert.Contains(Loc.F("Sht_PasteBadRow", 3), Durum);
+
+            // Fiyat hucresi yalniz PriceText'in kabul ettigi tutari alir.
+            foreach (var (metin, beklenen) in new[] { ("12.34", 1234L), ("12.345", 1234L) })
+            {
+                levhalar.CurrentCell = levhalar.Rows[0].Cells[5];
+                levhalar.BeginEdit(true);
+                levhalar.EditingControl.Text = metin;
+                levhalar.EndEdit();
+                levhalar.CancelEdit();
+                Assert.Equal(beklenen, (long)levhalar.Rows[0].Cells[5].Value);
+            }
+        }
+    }
+}

@@ -21,7 +21,7 @@ namespace NestingExpert.Tests
 
         public LicenseKit()
         {
-            LicenseContext.Set(new TestUrunu());
+            NestingExpert.AddIn.Licensing.NestingIdentity.Kur();
             var g = new Ed25519KeyPairGenerator();
             g.Init(new Ed25519KeyGenerationParameters(new SecureRandom()));
             var cift = g.GenerateKeyPair();
@@ -51,19 +51,6 @@ namespace NestingExpert.Tests
 
         /// <summary>Bir belgenin imzasi baska bir belgenin govdesine takilmis: imza tutmaz.</summary>
         public string Sahte() => Belge(a => a["seats"] = 99).Split('.')[0] + "." + Belge().Split('.')[1];
-
-        private sealed class TestUrunu : IProductIdentity
-        {
-            public string FingerprintSalt => "test-salt";
-            public string ServerPublicKeyHex => new string('0', 64);
-            public string ApiBaseUrl => "http://127.0.0.1:9";
-            public string KeyProductName => "NestingExpert";
-            public string DataFolderName => "NestingExpert";
-            public bool CanResetFingerprint => false;
-            public string SupportEmail => "support@product.example";
-            public string Name => "Nesting Expert";
-            public string DisplayName => "Nesting Expert";
-        }
 
         public void Dispose()
         {

@@ -53,7 +53,7 @@ namespace Calvedor.Licensing
         /// <summary>Kullanilan cikti sayisi: depolarin ve eski kaynaklarin en buyugu.</summary>
         public int Used
         {
-            get { lock (_kilit) return Math.Max(DepoEnBuyuk(), EskiEnBuyuk() ?? 0); }
+            get { lock (_kilit) return Kullanilan(); }
         }
 
         /// <summary>Sayaci her depoda bir ilerletir.</summary>
@@ -61,7 +61,7 @@ namespace Calvedor.Licensing
         {
             lock (_kilit)
             {
-                int yeni = Math.Max(DepoEnBuyuk(), EskiEnBuyuk() ?? 0) + 1;
+                int yeni = Kullanilan() + 1;
                 int yazilan = HepsineYaz(yeni);
                 if (yazilan == 0) _tani("sayac hicbir depoya yazilamadi; " + yeni + " kaydedilmedi");
                 return new TrialRecordResult(yazilan > 0, yazilan > 0 ? yeni : yeni - 1, yazilan, _depolar.Length);
@@ -76,7 +76,7 @@ namespace Calvedor.Licensing
                 var s = new StringBuilder();
                 foreach (var d in _depolar) s.AppendLine("depo " + d + ": " + Metin(Oku(d)));
                 foreach (var e in _eski) s.AppendLine("eski " + e.GetType().Name + ": " + Metin(e.ReadUsed()));
-                s.AppendLine("kullanilan: " + Math.Max(DepoEnBuyuk(), EskiEnBuyuk() ?? 0));
+                s.AppendLine("kullanilan: " + Kullanilan());
                 return s.ToString();
             }
         }
@@ -111,6 +111,8 @@ namespace Calvedor.Licensing
             }
             return enBuyuk;
         }
+
+        private int Kullanilan() => Math.Max(DepoEnBuyuk(), EskiEnBuyuk() ?? 0);
 
         private int DepoEnBuyuk() => _depolar.Select(Oku).Max(n => n ?? 0);
 

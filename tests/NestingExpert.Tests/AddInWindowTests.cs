@@ -70,15 +70,31 @@ namespace NestingExpert.Tests
                 Assert.Contains(Loc.F("Gate_TrialLeft", 5, 5), yazilar);
                 Assert.Contains(Loc.F("Abt_Settings", NestSettings.DefaultPath), yazilar);
 
-                var denetle = Ortam.Denetimler<Button>(f).Single(b => b.Text == Loc.T("Abt_CheckUpdates"));
-                foreach (var (adres, beklenen) in new[] { (yeni.Adres, Loc.F("Abt_UpdateAvailable", "99.0.0")),
-                    (ayni.Adres, Loc.T("Abt_UpToDate")), (YerelSunucu.KapaliAdres(), Loc.T("Abt_CheckFailed")) })
+                var onceki = System.Threading.SynchronizationContext.Current;
+                System.Threading.SynchronizationContext.SetSynchronizationContext(new PencereBaglami(f));
+                try
                 {
-                    VersionChecker.TestUrl = adres;
-                    denetle.PerformClick();
-                    Assert.True(Ortam.Bekle(() => denetle.Enabled && Ortam.Denetimler<Label>(f).Any(l => l.Text == beklenen)), beklenen);
+                    var denetle = Ortam.Denetimler<Button>(f).Single(b => b.Text == Loc.T("Abt_CheckUpdates"));
+                    foreach (var (adres, beklenen) in new[] { (yeni.Adres, Loc.F("Abt_UpdateAvailable", "99.0.0")),
+                        (ayni.Adres, Loc.T("Abt_UpToDate")), (YerelSunucu.KapaliAdres(), Loc.T("Abt_CheckFailed")) })
+                    {
+                        VersionChecker.TestUrl = adres;
+                        denetle.PerformClick();
+                        Assert.True(Ortam.Bekle(() => denetle.Enabled && Ortam.Denetimler<Label>(f).Any(l => l.Text == beklenen)), beklenen);
+                    }
                 }
+                finally { System.Threading.SynchronizationContext.SetSynchronizationContext(onceki); }
             }
+        }
+
+        /// <summary>Denetimin devamini pencerenin kendi kuyruguna koyar, uygulamadaki UI is parcacigi gibi.
+        /// (Mono'nun WindowsFormsSynchronizationContext'i ilk kullanan is parcacigina baglidir; xunit
+        /// testleri farkli is parcaciklarinda kosabilir.)</summary>
+        private sealed class PencereBaglami : System.Threading.SynchronizationContext
+        {
+            private readonly Control _pencere;
+            public PencereBaglami(Control pencere) { _pencere = pencere; }
+            public override void Post(System.Threading.SendOrPostCallback d, object state) => _pencere.BeginInvoke(d, state);
         }
 
         [Fact]

@@ -100,11 +100,15 @@ namespace NestingExpert.Tests
             {
                 try
                 {
-                    // Pencere acilista cozer: cozucuye giden is, isin levhalarini ayarlardakilerden ayri kimliklerle tasir.
-                    Assert.True(Ortam.Bekle(() => File.Exists(dokum) && new FileInfo(dokum).Length > 0));
-                    System.Threading.Thread.Sleep(500);
-                    var giden = System.Text.Json.JsonSerializer.Deserialize<NestJob>(File.ReadAllText(dokum), JsonContract.Options);
-                    Assert.Contains(giden.Sheets, s => s.WidthMm == 1200 && s.HeightMm == 500);
+                    // Pencere acilista cozer; paslanmaz grubu ikinci cozumdur ve isin 1200x500 levhasini tasir,
+                    // ayarlardaki levhalardan ayri bir kimlikle.
+                    NestJob giden = null;
+                    Assert.True(Ortam.Bekle(() =>
+                    {
+                        try { giden = System.Text.Json.JsonSerializer.Deserialize<NestJob>(File.ReadAllText(dokum), JsonContract.Options); }
+                        catch (Exception) { return false; }
+                        return giden.Sheets.Any(s => s.WidthMm == 1200 && s.HeightMm == 500);
+                    }));
                     Assert.Equal(giden.Sheets.Count, giden.Sheets.Select(s => s.Id).Distinct().Count());
                 }
                 finally { p.Kill(); }

@@ -27,8 +27,8 @@ namespace NestingExpert.Tests
 
         public void Dispose()
         {
+            // TestUrl kapali yerel adreste kalir: baglantinin arka plandaki surum denetimi disari cikmaz.
             _eklenti.DisconnectFromSW();
-            VersionChecker.TestUrl = null;
             _kit.Dispose();
         }
 

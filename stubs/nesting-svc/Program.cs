@@ -136,7 +136,7 @@ namespace NestingSvc
                     l.X = x + w;
                     l.SatirBoyu = Math.Max(l.SatirBoyu, h);
                     l.SatirBos = false;
-                    l.Alan += Math.Abs(Alan(p.OuterContour));
+                    l.Alan += Math.Abs(NestingExpert.Core.Dxf.DxfGeometry.SignedArea(p.OuterContour));
                     return true;
                 }
             }
@@ -163,13 +163,6 @@ namespace NestingSvc
             if (q == null || q.Count == 0) return (0, 0);
             double w = q.Max(v => v.X) - q.Min(v => v.X), h = q.Max(v => v.Y) - q.Min(v => v.Y);
             return aci == 90 || aci == 270 ? (h, w) : (w, h);
-        }
-
-        private static double Alan(List<Point2> q)
-        {
-            double a = 0;
-            for (int i = 0; i < q.Count; i++) a += q[i].X * q[(i + 1) % q.Count].Y - q[(i + 1) % q.Count].X * q[i].Y;
-            return a / 2;
         }
 
         private static string Yaz(double v) => v.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);

@@ -80,11 +80,7 @@ namespace NestingExpert.Tests
 
         public YerelSunucu(Func<string, (int Durum, string Govde)> yanit)
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            Adres = "http://127.0.0.1:" + port + "/";
+            Adres = KapaliAdres();
             _dinleyici.Prefixes.Add(Adres);
             _dinleyici.Start();
             new Thread(() =>
@@ -107,7 +103,7 @@ namespace NestingExpert.Tests
             }) { IsBackground = true }.Start();
         }
 
-        /// <summary>Kullanilmayan bir adres: baglanti reddedilir.</summary>
+        /// <summary>Bos bir yerel port: dinleyen yoksa baglanti reddedilir.</summary>
         public static string KapaliAdres()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);

@@ -390,13 +390,13 @@ namespace NestingExpert.Cli
             switch (which)
             {
                 case "about":
-                    using (var form = new NestingExpert.AddIn.UI.AboutForm()) Application.Run(form);
+                    using (var form = new NestingExpert.AddIn.UI.AboutForm()) form.ShowDialog();
                     break;
                 case "settings":
-                    using (var form = new NestingExpert.AddIn.UI.SettingsForm()) Application.Run(form);
+                    using (var form = new NestingExpert.AddIn.UI.SettingsForm()) form.ShowDialog();
                     break;
                 case "license":
-                    using (var form = new NestingExpert.AddIn.UI.LicenseForm()) Application.Run(form);
+                    using (var form = new NestingExpert.AddIn.UI.LicenseForm()) form.ShowDialog();
                     break;
                 default:
                     Err("Bilinmeyen pencere: " + which + " (nest|settings|license|about)");

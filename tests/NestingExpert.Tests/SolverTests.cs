@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using NestingExpert.Core;
 using NestingExpert.Core.Contract;
 using Xunit;
@@ -116,17 +117,24 @@ namespace NestingExpert.Tests
         }
 
         [Fact]
-        public void NexUiOpensTheAddinWindowsByName()
+        public void NexUiOpensTheAddinWindowsByNameAndTheirButtonsCloseThem()
         {
+            Ortam.Hazirla();
+            var main = Type.GetType("NestingExpert.Cli.Program, nex", true)
+                .GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
             foreach (var ad in new[] { "settings", "license", "about" })
             {
-                using (var p = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "nex.exe"), "--ui " + ad)
-                       { UseShellExecute = false }))
+                bool acikKaldi = false;
+                // Kaydet / Kapat dugmesine basilir; pencere kapanmazsa test takilmasin diye 2 sn sonra zorla kapatilir.
+                var pencereler = Ortam.Pencerelerle(() => Assert.Equal(0, main.Invoke(null, new object[] { new[] { "--ui", ad } })), f =>
                 {
-                    // Pencere acik kaldikca surec bitmez.
-                    Assert.False(p.WaitForExit(2000), ad);
-                    p.Kill();
-                }
+                    ((Button)(f.AcceptButton ?? f.CancelButton)).PerformClick();
+                    var t = new Timer { Interval = 2000 };
+                    t.Tick += (s, e) => { t.Dispose(); if (!f.IsDisposed && f.Visible) { acikKaldi = true; f.Close(); } };
+                    t.Start();
+                });
+                Assert.Single(pencereler);
+                Assert.False(acikKaldi, ad);
             }
             var yanlis = Nex(AppDomain.CurrentDomain.BaseDirectory, "--ui", "kapak");
             Assert.Equal(2, yanlis.Kod);

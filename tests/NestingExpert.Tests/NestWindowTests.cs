@@ -69,6 +69,7 @@ namespace NestingExpert.Tests
         public void WritesDxfThenPdfAndCsvEachCountedUntilTheTrialIsUsedUp()
         {
             var sayac = Ortam.YeniSayac();
+            Bul<DataGridView>(g => g.AllowUserToAddRows).Rows[0].Cells[5].Value = 490000L;   // DKP levhasi 4.900,00
             Parcalar.Rows[1].Cells[0].Value = false;
             Parcalar.Rows[3].Cells[0].Value = false;
             Dugme("Btn_Nest").PerformClick();
@@ -81,7 +82,9 @@ namespace NestingExpert.Tests
             Assert.Equal(1, sayac.Used);
 
             Dugme("Btn_Report").PerformClick();
-            Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(_cikti, "iki-malzeme_kesim-raporu.pdf")));
+            string pdf = File.ReadAllText(Path.Combine(_cikti, "iki-malzeme_kesim-raporu.pdf"));
+            Assert.StartsWith("%PDF", pdf);
+            Assert.Contains("(9.800,00) Tj", pdf);                                          // 2 levha, pencerenin yazdigi gibi
             Assert.Contains(Loc.T("Rep_CutLength"), File.ReadAllText(Path.Combine(_cikti, "iki-malzeme_kesim-raporu.csv")));
             Assert.Equal(2, sayac.Used);
 

@@ -354,8 +354,7 @@ namespace NestingExpert.Core.Report
         private static string Num(double v)
             => v.ToString(Math.Abs(v - Math.Round(v)) < 0.005 ? "0" : "0.##", CultureInfo.InvariantCulture);
 
-        private static string Money(long minor)
-            => (minor / 100).ToString("#,##0", CultureInfo.InvariantCulture) + "," + Math.Abs(minor % 100).ToString("00", CultureInfo.InvariantCulture);
+        private static string Money(long minor) => CostModel.Money(minor);
 
         private static (double W, double H) Bbox(IReadOnlyList<Point2> pts)
             => pts == null || pts.Count == 0 ? (0, 0) : (pts.Max(p => p.X) - pts.Min(p => p.X), pts.Max(p => p.Y) - pts.Min(p => p.Y));

@@ -40,6 +40,7 @@ namespace NestingExpert.Tests
             Assert.True(grup.Active);
             Assert.Equal(new[] { "OnNest", "OnSettings", "OnLicense", "OnAbout" }, grup.Items.Select(i => i.Callback));
             Assert.Equal(new[] { Loc.T("Cmd_Nest"), Loc.T("Cmd_Settings"), Loc.T("Cmd_License"), Loc.T("Cmd_About") }, grup.Items.Select(i => i.Name));
+            Assert.Equal(4, ((string[])grup.IconList).Count(System.IO.File.Exists));   // 20/32/40/64 px simge seritleri
             Assert.Same(_eklenti, _sw.AddinCallbacks);
             Assert.Equal(new[] { 1, 2 }, yonetici.Tabs.Select(t => t.DocumentType));
             Assert.All(yonetici.Tabs, t => Assert.Equal(grup.Items.Select(i => i.CommandId), t.Boxes.Single().CommandIds));

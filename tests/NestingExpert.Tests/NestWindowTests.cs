@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using NestingExpert.AddIn.Licensing;
 using NestingExpert.AddIn.UI;
@@ -17,19 +16,24 @@ namespace NestingExpert.Tests
     {
         private readonly LicenseKit _kit = new LicenseKit();
         private readonly string _cikti = Directory.CreateDirectory(Path.Combine(Ortam.Hazirla(), "cikti-" + Guid.NewGuid().ToString("N"))).FullName;
-        private readonly NestDialog _pencere;
+        private NestDialog _pencere;
 
         public NestWindowTests()
         {
             Loc.Set(Loc.Lang.English);
+            _pencere = YeniPencere();
+            _pencere.Show();
+        }
+
+        private NestDialog YeniPencere()
+        {
             var job = SolverTests.IkiMalzeme();
             var ayar = new NestSettings { Sheets = job.Sheets, Cutting = job.Cutting, Output = { Folder = _cikti } };
-            _pencere = new NestDialog(job, ayar)
+            return new NestDialog(job, ayar)
             {
                 Holes = new Dictionary<int, List<List<Point2>>> { [0] = new List<List<Point2>>
                     { new List<Point2> { new Point2(50, 50), new Point2(80, 50), new Point2(80, 80), new Point2(50, 80) } } },
             };
-            _pencere.Show();
         }
 
         public void Dispose()
@@ -42,6 +46,37 @@ namespace NestingExpert.Tests
         private Button Dugme(string anahtar) => Bul<Button>(b => b.Text == Loc.T(anahtar));
         private DataGridView Parcalar => Bul<DataGridView>(g => !g.AllowUserToAddRows);
         private string Durum => Bul<Label>(l => l.Padding == new Padding(12, 0, 12, 0)).Text;
+
+        /// <summary>Yeni pencereyi program gibi ShowDialog ile acar (tuslar ancak gercek dongude ProcessCmdKey'den
+        /// gecer; Mono gosterilip gizlenmis pencereyi kilitli acar) ve adimlari sirayla kosar: hucreye tiklayip
+        /// tuslara basar (gercek X olaylari, xdotool), kosul saglanana (en fazla 10 sn) dek bekler. Son adimdan ya
+        /// da zaman asimindan sonra pencere kapanir.</summary>
+        private bool Tuslarla(DataGridView izgara, params (int Sutun, int Satir, string Tuslar, Func<bool> Kosul)[] adimlar)
+        {
+            int i = -1;
+            bool tamam = true;
+            System.Diagnostics.Process x = null;
+            var bitis = DateTime.MaxValue;
+            var t = new Timer { Interval = 20 };
+            t.Tick += (s, e) =>
+            {
+                if (i >= 0 && !(x.HasExited && adimlar[i].Kosul()))
+                {
+                    if (DateTime.UtcNow < bitis) return;
+                    tamam = false;
+                    i = adimlar.Length - 1;
+                }
+                if (++i == adimlar.Length) { t.Stop(); _pencere.Close(); return; }
+                var r = izgara.GetCellDisplayRectangle(adimlar[i].Sutun, adimlar[i].Satir, false);
+                var p = izgara.PointToScreen(new System.Drawing.Point(r.X + r.Width / 2, r.Y + r.Height / 2));
+                x = System.Diagnostics.Process.Start("xdotool", $"mousemove {p.X} {p.Y} click 1 sleep 0.3 {adimlar[i].Tuslar}");
+                bitis = DateTime.UtcNow.AddSeconds(10);
+            };
+            t.Start();
+            _pencere.ShowDialog();
+            t.Dispose();
+            return tamam;
+        }
 
         [Fact]
         public void NestsTheIncludedPartsTimesTheOrderSetsAndShowsEachSheet()
@@ -99,15 +134,6 @@ namespace NestingExpert.Tests
         public void SheetsTabPastesATableAndRefusesABadPrice()
         {
             var levhalar = Bul<DataGridView>(g => g.AllowUserToAddRows);
-            int once = levhalar.Rows.Count;
-            Clipboard.SetText("Label\tWidth\tHeight\n3000x1500\t3000\t1500\t3\tDKP\t4,000.50\t\t7\nbroken\tx\n");
-            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(levhalar, new object[] { new KeyEventArgs(Keys.Control | Keys.V) });
-            Assert.Equal(once + 1, levhalar.Rows.Count);
-            Assert.Equal("3000x1500", levhalar.Rows[once - 1].Cells[0].Value);
-            Assert.Equal(400050L, levhalar.Rows[once - 1].Cells[5].Value);
-            Assert.Contains(Loc.F("Sht_PasteBadRow", 3), Durum);
-
             // Fiyat hucresi yalniz PriceText'in kabul ettigi tutari alir.
             foreach (var (metin, beklenen) in new[] { ("12.34", 1234L), ("12.345", 1234L) })
             {
@@ -118,6 +144,23 @@ namespace NestingExpert.Tests
                 levhalar.CancelEdit();
                 Assert.Equal(beklenen, (long)levhalar.Rows[0].Cells[5].Value);
             }
+
+            // Kullanicinin tuslari: Ctrl+V tabloyu ekler; gecersiz fiyat kabul edilmez, PriceCell'in yazisi
+            // durum satirinda kirmizi gorunur.
+            _pencere.Dispose();
+            _pencere = YeniPencere();
+            Bul<TabControl>(t => true).SelectedIndex = 1;
+            levhalar = Bul<DataGridView>(g => g.AllowUserToAddRows);
+            int once = levhalar.Rows.Count;
+            Clipboard.SetText("Label\tWidth\tHeight\n3000x1500\t3000\t1500\t3\tDKP\t4,000.50\t\t7\nbroken\tx\n");
+            string hata = PriceCell.Hata(NestingExpert.Core.Cost.PriceText.ErrFormat, System.Globalization.CultureInfo.CurrentCulture);
+            Assert.True(Tuslarla(levhalar,
+                (1, 0, "key ctrl+v", () => levhalar.Rows.Count == once + 1 && Durum.Contains(Loc.F("Sht_PasteBadRow", 3))),
+                (5, 1, "key a b c Tab", () => Durum == hata)), Durum);
+            Assert.Equal("3000x1500", levhalar.Rows[once - 1].Cells[0].Value);
+            Assert.Equal(400050L, levhalar.Rows[once - 1].Cells[5].Value);
+            Assert.Equal(Calvedor.Sw.Ui.UiColor.Error, Bul<Label>(l => l.Text == hata).ForeColor);
+            Assert.Equal(3000L, levhalar.Rows[1].Cells[5].Value);
         }
     }
 }

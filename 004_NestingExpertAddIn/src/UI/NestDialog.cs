@@ -184,12 +184,18 @@ namespace NestingExpert.AddIn.UI
             _sheets.Columns.AddRange(SacSutunlari());
             _sheets.DataSource = new BindingSource { DataSource = _settings.Sheets };
 
-            // Gecersiz fiyat girisi kabul edilmez, satirda kirmizi uyari acilir;
-            // Ctrl+V ile tablo yapistirilabilir.
-            _sheets.KeyDown += SheetYapistir;
+            // Gecersiz fiyat girisi kabul edilmez, durum satirinda kirmizi uyari acilir;
+            // Ctrl+V ile tablo yapistirilabilir (ProcessCmdKey).
             _sheets.CellValidating += SheetFiyatDogrula;
             _sheets.CellEndEdit += (s, e) => { if (FiyatSutunu(e.ColumnIndex)) _sheets.Rows[e.RowIndex].ErrorText = ""; };
-            _sheets.DataError += (s, e) => { if (FiyatSutunu(e.ColumnIndex)) e.ThrowException = false; };
+            _sheets.DataError += (s, e) =>
+            {
+                if (!FiyatSutunu(e.ColumnIndex)) return;
+                e.ThrowException = false;
+                // Mono gecersiz fiyati dogrulamaya degil buraya getirir: PriceCell'in FormatException'i.
+                _durum.ForeColor = UiColor.Error;
+                _durum.Text = e.Exception?.Message;
+            };
         }
 
         /// <summary>
@@ -224,8 +230,8 @@ namespace NestingExpert.AddIn.UI
 
         /// <summary>
         /// Fiyat/kg hucreleri icin dogrulama: kabul edilen bicimlerin hepsi
-        /// PriceText.TryParse'tan gecer. Gecersiz giriste commit iptal edilir, satirin
-        /// altinda kirmizi hata gosterilir — rakamlara sessizce 0 dusurmek yok.
+        /// PriceText.TryParse'tan gecer. Gecersiz giriste commit iptal edilir, durum
+        /// satirinda kirmizi hata gosterilir — rakamlara sessizce 0 dusurmek yok.
         /// </summary>
         private void SheetFiyatDogrula(object? sender, DataGridViewCellValidatingEventArgs e)
         {
@@ -241,6 +247,8 @@ namespace NestingExpert.AddIn.UI
                 return;
             }
             _sheets.Rows[e.RowIndex].ErrorText = PriceCell.Hata(notu, culture);
+            _durum.ForeColor = UiColor.Error;
+            _durum.Text = _sheets.Rows[e.RowIndex].ErrorText;
             e.Cancel = true;
         }
 
@@ -265,6 +273,17 @@ namespace NestingExpert.AddIn.UI
             ((BindingSource)_sheets.DataSource).ResetBindings(false);
             _durum.ForeColor = notlar.Count > 0 ? UiColor.Error : UiColor.Muted;
             _durum.Text = string.Join("  ·  ", new[] { Loc.F("Msg_SheetsPasted", okunan.Count) }.Concat(notlar));
+        }
+
+        /// <summary>
+        /// Ctrl+V izgaraya varmadan burada yakalanir: Mono hucreyi tusla KeyDown'dan once duzenlemeye
+        /// acar. Duzenleme kutusundaki Ctrl+V kutunun kendi yapistirmasidir (izgara odakta degildir).
+        /// </summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            var e = new KeyEventArgs(keyData);
+            if (_sheets.Focused) SheetYapistir(_sheets, e);
+            return e.Handled || base.ProcessCmdKey(ref msg, keyData);
         }
 
         private Control ParcaSekmesi()

@@ -69,10 +69,11 @@ namespace NestingExpert.Core
                     // Closing stdin signals the end of the job. Without it the solver could wait
                     // forever for more input.
                     p.StandardInput.Close();
-                    // Stdout is read fully before stderr. If the solver fills the stderr pipe
-                    // first, both processes can block.
+                    // Stderr is read alongside stdout, so a solver that fills the stderr pipe
+                    // before it finishes stdout does not block both processes.
+                    var hataOkuma = p.StandardError.ReadToEndAsync();
                     string json = p.StandardOutput.ReadToEnd();
-                    string err = p.StandardError.ReadToEnd();
+                    string err = hataOkuma.Result;
                     p.WaitForExit();
                     // An empty stdout counts as failure, and stderr is attached as the detail. The
                     // exit code is not checked.

@@ -33,7 +33,7 @@ namespace NestingExpert.Cli
             NestingIdentity.Kur();
             NestSettings.Load();
 
-            if (args.Length == 0 || args[0] == "-h" || args[0] == "--help")
+            if (args.Length > 0 && (args[0] == "-h" || args[0] == "--help"))
             {
                 Usage();
                 return 0;
@@ -130,9 +130,10 @@ namespace NestingExpert.Cli
                 else
                 {
                     // Open documents are looked up by the given name first, so a file the user
-                    // already has open is reused and never reopened or closed.
+                    // already has open is reused and never reopened or closed; a same-named file
+                    // from another folder is not that file.
                     var already = sw.App.GetOpenDocumentByName(input) as IModelDoc2;
-                    if (already != null)
+                    if (already != null && string.Equals(already.GetPathName(), Path.GetFullPath(input), StringComparison.OrdinalIgnoreCase))
                     {
                         doc = already;
                         Info("zaten acik, kullaniliyor: " + Path.GetFileName(input) + " (bu dokuman KAPATILMAYACAK)");
@@ -346,10 +347,11 @@ namespace NestingExpert.Cli
                 if (!string.IsNullOrEmpty(rec))
                     Info($"cozucu: {svc} · {bytes.Length} bayt yazildi");
 
-                // Stdout is read to the end before stderr is read, and both before WaitForExit, so
-                // the tool does not wait on a process that is still writing.
+                // Stderr is read alongside stdout, and both before WaitForExit, so the tool does not
+                // wait on a process that is still writing, nor block it on a full stderr pipe.
+                var eOkuma = p.StandardError.ReadToEndAsync();
                 string o = p.StandardOutput.ReadToEnd();
-                string e = p.StandardError.ReadToEnd();
+                string e = eOkuma.Result;
                 p.WaitForExit();
 
                 // Empty or whitespace-only stdout counts as failure, and stderr text is appended

@@ -90,6 +90,26 @@ namespace NestingExpert.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task ASolverThatWritesMuchToStderrBeforeItsResultIsStillRead()
+        {
+            string tam = Path.Combine(Ortam.Hazirla(), "gurultu.json");
+            var job = IkiMalzeme();
+            job.Parts.RemoveAt(3);
+            job.Parts.RemoveAt(1);
+            File.WriteAllText(tam, JsonContract.ToJson(job));
+            // Cozucu sonucundan once stderr borusunun alabileceginden cok tani yazisi yazar.
+            using (new CozucuYerine("head -c 300000 /dev/zero | tr '\\0' x >&2; exec mono \"" + CozucuYerine.Asil + "\""))
+            {
+                var cozum = System.Threading.Tasks.Task.Run(() => SolverProcess.Run(job));
+                Assert.Same(cozum, await System.Threading.Tasks.Task.WhenAny(cozum, System.Threading.Tasks.Task.Delay(60000)));
+                Assert.True((await cozum).Ok, (await cozum).Error);
+                var nex = System.Threading.Tasks.Task.Run(() => Nex(AppDomain.CurrentDomain.BaseDirectory, "--job", tam));
+                Assert.Same(nex, await System.Threading.Tasks.Task.WhenAny(nex, System.Threading.Tasks.Task.Delay(60000)));
+                Assert.Contains("yerlesen     : 12 / 12", (await nex).Cikti);
+            }
+        }
+
+        [Fact]
         public void NexUiNestSolvesTheSavedJobInTheNestWindow()
         {
             string tmp = Ortam.Hazirla(), is_ = Path.Combine(tmp, "pencere.json"), dokum = Path.Combine(tmp, "pencere-dokum.json");
@@ -168,6 +188,7 @@ namespace NestingExpert.Tests
             var r = Nex(bin, "--help");
             Assert.Equal(0, r.Kod);
             Assert.Contains("nex — Nesting Expert komut satiri", r.Cikti);
+            Assert.DoesNotContain("nex — Nesting Expert komut satiri", Nex(bin).Cikti);   // argumansiz: aktif dokuman
             r = Nex(bin, "--job", tam);
             Assert.Equal(0, r.Kod);
             Assert.Contains("yerlesen     : 12 / 12", r.Cikti);

@@ -71,6 +71,30 @@ namespace NestingExpert.Tests
         }
     }
 
+    /// <summary>Test suresince bin/nesting-svc.exe'nin yerine verilen kabuk betigi konur (null: cozucu yok);
+    /// asil cozucu nesting-svc-asil.exe olarak yaninda durur, Dispose onu geri koyar.</summary>
+    internal sealed class CozucuYerine : IDisposable
+    {
+        private static readonly string Yol = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "nesting-svc.exe");
+        public static readonly string Asil = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "nesting-svc-asil.exe");
+
+        public CozucuYerine(string betik)
+        {
+            File.Move(Yol, Asil);
+            File.Copy(Yol + ".config", Asil + ".config", true);
+            if (betik == null) return;
+            File.WriteAllText(Yol, "#!/bin/sh\n" + betik + "\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + Yol + "\"").WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            File.Delete(Yol);
+            File.Move(Asil, Yol);
+            File.Delete(Asil + ".config");
+        }
+    }
+
     /// <summary>127.0.0.1 uzerinde, her istege verilen islevle yanit veren kucuk HTTP sunucu.</summary>
     internal sealed class YerelSunucu : IDisposable
     {

@@ -44,8 +44,8 @@ namespace NestingExpert.Core
     public static class CapacityProbe
     {
         /// <summary>
-        /// Caps how many copies are asked of the solver for one sheet. A count at this cap is
-        /// marked AtLeast, because the true capacity may be higher.
+        /// Caps how many copies are asked of the solver for one sheet. A count that reaches the
+        /// number asked for is marked AtLeast, because the true capacity may be higher.
         /// </summary>
         public const int MaxProbe = 5000;
 
@@ -88,7 +88,7 @@ namespace NestingExpert.Core
                 int sigan = r.Result.Layouts.Sum(l => l.Placements.Count);
                 rows.Add(new CapacityRow
                 {
-                    Sheet = s, Count = sigan, AtLeast = sigan >= MaxProbe,
+                    Sheet = s, Count = sigan, AtLeast = sigan >= ust,
                     UnitCost = sigan > 0 ? (long)Math.Round((double)s.Cost / sigan) : 0
                 });
             }

@@ -98,6 +98,12 @@ namespace NestingExpert.Tests
             Parcalar.CurrentCell = Parcalar.Rows[0].Cells[1];
             Dugme("Btn_Capacity").PerformClick();
             Assert.StartsWith(Loc.F("Msg_CapacityRowCost", "", 8, "").Split(':')[0], Durum.Replace("iki-malzeme", ""));
+
+            // Kutusu gercek izinden buyuk tahmin edilen parca istenen her adede sigarsa sayi "en az"dir.
+            var kare = new NestPart { Id = 9, Name = "kare", Quantity = 1, Material = "DKP", ThicknessMm = 2,
+                OuterContour = { new Point2(400, 400), new Point2(500, 400), new Point2(500, 500), new Point2(400, 500) } };
+            var job = SolverTests.IkiMalzeme();
+            Assert.True(NestingExpert.Core.CapacityProbe.Run(kare, job.Sheets, job.Cutting).Single().AtLeast);
         }
 
         [Fact]
@@ -122,6 +128,13 @@ namespace NestingExpert.Tests
             Assert.Contains("(9.800,00) Tj", pdf);                                          // 2 levha, pencerenin yazdigi gibi
             Assert.Contains(Loc.T("Rep_CutLength"), File.ReadAllText(Path.Combine(_cikti, "iki-malzeme_kesim-raporu.csv")));
             Assert.Equal(2, sayac.Used);
+
+            // Parca secimi degisti, ikinci cozum cozucuda basarisiz: eski sonuc ne gosterilir ne yazilir.
+            Parcalar.Rows[0].Cells[0].Value = false;
+            using (new CozucuYerine(null)) Dugme("Btn_Nest").PerformClick();
+            Assert.Equal("nesting-svc.exe bulunamadi.", Durum);
+            Assert.Empty(Bul<ComboBox>(c => c.Width == 160).Items);
+            Assert.False(Dugme("Btn_Dxf").Enabled || Dugme("Btn_Report").Enabled || Dugme("Btn_SaveProject").Enabled);
 
             sayac.RecordSuccessfulOutput(); sayac.RecordSuccessfulOutput(); sayac.RecordSuccessfulOutput();
             Dugme("Btn_Nest").PerformClick();

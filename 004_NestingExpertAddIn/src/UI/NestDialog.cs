@@ -465,6 +465,12 @@ namespace NestingExpert.AddIn.UI
 
             if (!cikti.Ok)
             {
+                // Onceki sonuc artik bu is emrine ait degil: birakilir, cikti/kayit dugmeleri kapanir.
+                _result = null;
+                _kpi.Text = Loc.T("Lbl_NotRun");
+                _levhaSec.Items.Clear();
+                OnizlemeTazele();
+                CiktiDugmeleriniTazele(false);
                 _durum.ForeColor = UiColor.Error;
                 _durum.Text = cikti.Error;
                 return;

@@ -85,12 +85,19 @@ namespace NestingExpert.Sw
         }
 
         /// <summary>
-        /// The configuration argument is not used. Extraction runs on the document as passed.
+        /// Extraction reads the active configuration; a configuration given here is shown for the
+        /// extraction, and the one that was active is shown again afterwards.
         /// </summary>
         public FlatPattern Extract(IModelDoc2 doc, string configuration = null)
         {
-            if (!IsSheetMetal(doc)) return ExtractFlatSolid(doc);
-            return ExtractSheetMetal(doc);
+            string onceki = doc.ConfigurationManager?.ActiveConfiguration?.Name;
+            bool gosterildi = !string.IsNullOrEmpty(configuration) && configuration != onceki && doc.ShowConfiguration2(configuration);
+            try
+            {
+                if (!IsSheetMetal(doc)) return ExtractFlatSolid(doc);
+                return ExtractSheetMetal(doc);
+            }
+            finally { if (gosterildi) doc.ShowConfiguration2(onceki); }
         }
 
         /// <summary>
@@ -227,6 +234,7 @@ namespace NestingExpert.Sw
             var counts = new Dictionary<string, int>(PartKey.Karsilastirici);
             var docs = new Dictionary<string, IModelDoc2>(PartKey.Karsilastirici);
             var names = new Dictionary<string, string>(PartKey.Karsilastirici);
+            var configs = new Dictionary<string, string>(PartKey.Karsilastirici);
 
             void Tally(IModelDoc2 md, string cfg, string label)
             {
@@ -234,9 +242,9 @@ namespace NestingExpert.Sw
                 // Each instance adds one to the count for its file and configuration key, and that
                 // count becomes the part quantity.
                 counts[k] = counts.TryGetValue(k, out var n) ? n + 1 : 1;
-                // The first instance seen supplies the document and the label for all its
-                // duplicates.
-                if (!docs.ContainsKey(k)) { docs[k] = md; names[k] = label; }
+                // The first instance seen supplies the document, the label and the configuration
+                // for all its duplicates.
+                if (!docs.ContainsKey(k)) { docs[k] = md; names[k] = label; configs[k] = cfg; }
             }
 
             if (doc is AssemblyDoc asm)
@@ -266,7 +274,7 @@ namespace NestingExpert.Sw
                 var md = docs[kv.Key];
                 var label = names[kv.Key];
                 progress?.Invoke($"acinim: {label} ({kv.Value} adet)");
-                var fp = extractor.Extract(md);
+                var fp = extractor.Extract(md, configs[kv.Key]);
                 foreach (var w in fp.Warnings) res.Warnings.Add($"{label}: {w}");
                 // Any part without a usable outline is listed as skipped with its quantity,
                 // whatever the reason.

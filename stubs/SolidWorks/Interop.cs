@@ -48,6 +48,7 @@ namespace SolidWorks.Interop.sldworks
         object FirstFeature();
         string MaterialIdName { get; }
         ConfigurationManager ConfigurationManager { get; }
+        bool ShowConfiguration2(string configurationName);
     }
 
     public interface IPartDoc

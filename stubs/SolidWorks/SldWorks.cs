@@ -2,6 +2,7 @@
 // Interop.cs, so that Nesting Expert's own scanning, extraction and add-in commands run here.
 // Its documents are its own small text files (lengths in mm, '#' starts a comment):
 //   part (.sldprt)      material <name> | thickness <mm> | sheetmetal | outer x,y x,y ... | hole x,y ...
+//                       | config <name> (the outer and hole lines after it are that configuration's)
 //   assembly (.sldasm)  component <file> [config=<name>] [suppressed] [envelope]   (one line each)
 // A part is one solid body: its outer contour, less its holes, extruded along Z by the thickness,
 // in metres as SOLIDWORKS reports them. Sheet-metal parts export their flat pattern as a DXF in mm.
@@ -100,6 +101,8 @@ namespace SolidWorks.Interop.sldworks
         public virtual object FirstFeature() => null;
         public virtual string MaterialIdName => "";
         public ConfigurationManager ConfigurationManager { get; } = new ConfigurationManager();
+        /// <summary>Makes the named configuration active; false when the document has none of that name.</summary>
+        public virtual bool ShowConfiguration2(string configurationName) => false;
 
         /// <summary>The document's lines, split into words, without comments and blank lines.</summary>
         protected static IEnumerable<string[]> Satirlar(string yol) =>
@@ -124,12 +127,21 @@ namespace SolidWorks.Interop.sldworks
         internal readonly string Malzeme = "";
         internal readonly double KalinlikMm;
         internal readonly bool SacMetal;
-        internal readonly List<double[]> Dis = new List<double[]>();
-        internal readonly List<List<double[]>> Delikler = new List<List<double[]>>();
+        /// <summary>Each configuration's outer contour and holes; lines before any "config" line are "Default"'s.</summary>
+        private readonly Dictionary<string, Sekil> _konfigurasyonlar = new Dictionary<string, Sekil>(StringComparer.OrdinalIgnoreCase);
+        internal List<double[]> Dis => _konfigurasyonlar[ConfigurationManager.ActiveConfiguration.Name].Dis;
+        internal List<List<double[]>> Delikler => _konfigurasyonlar[ConfigurationManager.ActiveConfiguration.Name].Delikler;
         private readonly Feature _ilkOzellik;
+
+        private sealed class Sekil
+        {
+            public List<double[]> Dis = new List<double[]>();
+            public readonly List<List<double[]>> Delikler = new List<List<double[]>>();
+        }
 
         internal PartDoc(string yol) : base(yol)
         {
+            var sekil = _konfigurasyonlar[ConfigurationManager.ActiveConfiguration.Name] = new Sekil();
             foreach (var s in Satirlar(yol))
             {
                 switch (s[0].ToLowerInvariant())
@@ -137,12 +149,13 @@ namespace SolidWorks.Interop.sldworks
                     case "material": Malzeme = string.Join(" ", s.Skip(1)); break;
                     case "thickness": KalinlikMm = Sayi(s[1]); break;
                     case "sheetmetal": SacMetal = true; break;
-                    case "outer": Dis = Noktalar(s); break;
-                    case "hole": Delikler.Add(Noktalar(s)); break;
+                    case "config": sekil = _konfigurasyonlar[s[1]] = new Sekil(); break;
+                    case "outer": sekil.Dis = Noktalar(s); break;
+                    case "hole": sekil.Delikler.Add(Noktalar(s)); break;
                     default: throw new FormatException("unknown line: " + s[0]);
                 }
             }
-            if (Dis.Count < 3 || KalinlikMm <= 0) throw new FormatException("a part needs an outer contour and a thickness");
+            if (_konfigurasyonlar.Values.Any(k => k.Dis.Count < 3) || KalinlikMm <= 0) throw new FormatException("a part needs an outer contour and a thickness");
             _ilkOzellik = SacMetal
                 ? new Feature("SheetMetal", new SheetMetalFeatureData { Thickness = KalinlikMm / 1000.0 }, new Feature("FlatPattern", null, null))
                 : new Feature("Extrusion", null, null);
@@ -151,6 +164,13 @@ namespace SolidWorks.Interop.sldworks
         protected override int BelgeTuru => 1;
         public override string MaterialIdName => Malzeme;
         public override object FirstFeature() => _ilkOzellik;
+
+        public override bool ShowConfiguration2(string configurationName)
+        {
+            if (!_konfigurasyonlar.ContainsKey(configurationName)) return false;
+            ConfigurationManager.ActiveConfiguration.Name = configurationName;
+            return true;
+        }
 
         public object GetBodies2(int bodyType, bool visibleOnly) =>
             bodyType == (int)swBodyType_e.swSolidBody ? new object[] { new Body(this) } : new object[0];

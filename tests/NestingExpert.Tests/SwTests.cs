@@ -36,6 +36,15 @@ namespace NestingExpert.Tests
             Assert.Equal(6, scan.Holes[1].Single().Count);
             Assert.Equal(4, scan.Holes[bracket.Id].Single().Count);
             Assert.StartsWith("block-1 (1 adet)", scan.SkippedNonSheetMetal.Single());
+
+            // Ayni parca iki konfigurasyonda: her biri kendi seklini alir, etkin konfigurasyon yerinde kalir.
+            string klasor = Ortam.Hazirla(), parca = Path.Combine(klasor, "iki.sldprt"), montaj = Path.Combine(klasor, "iki.sldasm");
+            File.WriteAllText(parca, "material DKP\nthickness 2\nsheetmetal\nouter 0,0 100,0 100,50 0,50\nconfig Long\nouter 0,0 300,0 300,50 0,50\n");
+            File.WriteAllText(montaj, "component iki.sldprt\ncomponent iki.sldprt config=Long\ncomponent iki.sldprt config=Long\n");
+            int e = 0, w = 0;
+            scan = JobBuilder.Scan(sw, sw.OpenDoc6(montaj, 2, 0, "", ref e, ref w));
+            Assert.Equal(new[] { (1, 100.0), (2, 300.0) }, scan.Parts.Select(p => (p.Quantity, Math.Round(p.OuterContour.Max(q => q.X), 3))));
+            Assert.Equal("Default", sw.OpenDoc6(parca, 1, 0, "", ref e, ref w).ConfigurationManager.ActiveConfiguration.Name);
         }
 
         [Fact]

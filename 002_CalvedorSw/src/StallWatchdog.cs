@@ -37,16 +37,16 @@ namespace Calvedor.Sw
 
         public void Beat(string item)
         {
+            long count;
             lock (_gate)
             {
-                _count++;
+                count = ++_count;
                 _lastBeatTicks = _now().Ticks;
                 _lastItem = item ?? "";
             }
             // Runs outside the lock, so a handler can read Count without deadlocking. The count
-            // passed is read after the lock is released, and a concurrent Beat may already have
-            // raised it.
-            Progress?.Invoke(_count, item ?? "");
+            // passed is the one this Beat set, taken inside the lock.
+            Progress?.Invoke(count, item ?? "");
         }
 
         public long Count { get { lock (_gate) return _count; } }

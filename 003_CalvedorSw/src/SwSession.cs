@@ -158,9 +158,11 @@ namespace Calvedor.Sw
                     if (sw2.Elapsed > startupTimeout)
                     {
                         error = "SOLIDWORKS did not become ready within " + startupTimeout.TotalSeconds.ToString("0") + " seconds.";
-                        // An instance that never became ready is asked to exit, so a timed-out
-                        // launch leaves no process behind for the next attempt.
+                        // An instance that never became ready is asked to exit, waited for and
+                        // released, so a timed-out launch leaves no process behind for the next attempt.
                         try { sw.ExitApp(); } catch { }
+                        WaitForShutdown(TimeSpan.FromSeconds(60));
+                        try { Marshal.FinalReleaseComObject(sw); } catch { }
                         return null;
                     }
                     System.Threading.Thread.Sleep(500);
@@ -238,9 +240,10 @@ namespace Calvedor.Sw
             try
             {
                 if (App.GetOpenDocumentByName(full) is SolidWorks.Interop.sldworks.IModelDoc2 existing) return existing;
-                // The fallback matches on the file name alone. It can return a different file that
-                // has the same name from another folder.
-                if (App.GetOpenDocumentByName(name) is SolidWorks.Interop.sldworks.IModelDoc2 byName) return byName;
+                // The fallback looks up the file name alone, and is taken only when the document it
+                // finds has the requested path; a same-named file from another folder is not used.
+                if (App.GetOpenDocumentByName(name) is SolidWorks.Interop.sldworks.IModelDoc2 byName
+                    && string.Equals(byName.GetPathName(), full, StringComparison.OrdinalIgnoreCase)) return byName;
             }
             catch { }
 

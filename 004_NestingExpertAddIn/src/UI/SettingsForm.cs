@@ -74,10 +74,13 @@ namespace NestingExpert.AddIn.UI
                 // Compared before _ayar.Language is overwritten. Otherwise the change would never
                 // be detected.
                 bool degisti = yeni != _ayar.Language;
+                Loc.Lang eski = _ayar.Language;
                 _ayar.Language = yeni;
                 try { _ayar.Save(); }
                 catch (Exception ex)
                 {
+                    // The old language goes back, so that a later Save still sees the change.
+                    _ayar.Language = eski;
                     MessageBox.Show(Loc.F("Msg_SettingsSaveFailed", ex.Message), Product.Caption,
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     // None keeps the dialog open after a failed save, so the user's edits are not

@@ -95,12 +95,12 @@ namespace NestingExpert.Core.Settings
             if (Sheets == null || Sheets.Count == 0) Sheets = DefaultSheets();
             // Bozuk ya da elle duzenlenmis dosyada Id'ler yineleyebiliyor;
             // levha anahtari tekil olmali.
-            int next = 0; var gorulen = new HashSet<int>();
+            int next = 0; var gorulen = new HashSet<int>(); var tumu = new HashSet<int>(Sheets.Select(x => x.Id));
             foreach (var s in Sheets)
             {
-                // The first sheet with an Id keeps it. Later duplicates get the lowest unused Id
-                // from next upward. For example, Ids 0, 0, 1 become 0, 2, 1.
-                if (!gorulen.Add(s.Id)) { while (!gorulen.Add(next)) next++; s.Id = next; }
+                // The first sheet with an Id keeps it. Later duplicates get the lowest Id from next
+                // upward that no sheet holds. For example, Ids 0, 0, 1 become 0, 2, 1.
+                if (!gorulen.Add(s.Id)) { while (tumu.Contains(next) || !gorulen.Add(next)) next++; s.Id = next; }
             }
         }
 

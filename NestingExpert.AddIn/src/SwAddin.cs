@@ -307,7 +307,7 @@ namespace NestingExpert.AddIn
 
             _cmdGroup = _cmdMgr.CreateCommandGroup2(
                 MainCmdGroupId,
-                "Nesting Expert",
+                AddinTitle,
                 Loc.T("Group_Tooltip"),
                 Loc.T("Group_Hint"),
                 -1,
@@ -522,7 +522,7 @@ namespace NestingExpert.AddIn
                 // The default value 0 registers the add-in without loading it; the startup key
                 // below turns loading on for this user.
                 rk.SetValue(null, 0, RegistryValueKind.DWord);
-                rk.SetValue("Title", "Nesting Expert");
+                rk.SetValue("Title", AddinTitle);
                 rk.SetValue("Description", AddinDescription);
             }
 

@@ -329,7 +329,7 @@ namespace NestingExpert.Cli
                 byte[] bytes = new System.Text.UTF8Encoding(false).GetBytes(jobJson);
 
                 // Tanılama: NEX_DUMP_JOB tanımlıysa gönderilen iş emri o dosyaya dökülür.
-                string rec = Environment.GetEnvironmentVariable("NEX_DUMP_JOB");
+                string rec = Environment.GetEnvironmentVariable(SolverProcess.DumpEnvVar);
                 if (!string.IsNullOrEmpty(rec))
                 {
                     try { File.WriteAllBytes(rec, bytes); Info("is emri dokuldu: " + rec); }

@@ -174,14 +174,14 @@ namespace NestingExpert.Sw
 
                 // The first loop is taken as the outer contour, and the remaining loops become
                 // holes.
-                var loops = DxfGeometry.ClosedLoops(dxf, 0.05, 24);
+                var loops = DxfGeometry.ClosedLoops(dxf, DxfGeometry.DefaultWeldTolerance, DxfGeometry.DefaultArcSteps);
                 if (loops.Count == 0) { fp.Warnings.Add(Loc.T("Sw_NoClosedContour")); return fp; }
 
                 // Dis konturun kapsamasi %90'in altindaysa parca atlanir.
-                double coverage = DxfGeometry.OuterCoverage(dxf, loops[0], 24);
+                double coverage = DxfGeometry.OuterCoverage(dxf, loops[0], DxfGeometry.DefaultArcSteps);
                 // If the outer loop covers less than 90%, geometry was lost, so the part is
                 // skipped rather than nested with a wrong shape.
-                if (coverage < 0.9)
+                if (coverage < DxfGeometry.OuterCoverageThreshold)
                 {
                     fp.SkipReason = Loc.F("Sw_OuterContourLost", Math.Round(coverage * 100));
                     fp.Warnings.Add(fp.SkipReason);

@@ -37,8 +37,8 @@ namespace NestingExpert.AddIn.UI
                 Padding = new Padding(28, 22, 20, 10),
                 AutoScroll = true
             };
-            icerik.Controls.Add(Yazi("Nesting Expert", UiFont.Hero, UiColor.Text, 0, 2));
-            icerik.Controls.Add(Yazi("Nesting & Material Cost for SOLIDWORKS(R)",
+            icerik.Controls.Add(Yazi(Product.Name, UiFont.Hero, UiColor.Text, 0, 2));
+            icerik.Controls.Add(Yazi(Product.Tagline,
                 UiFont.Base, UiColor.Muted, 0, 16));
             icerik.Controls.Add(Yazi(Loc.F("Abt_Version", Product.Version), UiFont.Bold, UiColor.Text, 0, 2));
             icerik.Controls.Add(Yazi(Loc.F("Abt_Build", Product.BuildId), UiFont.Small, UiColor.Muted, 0, 16));

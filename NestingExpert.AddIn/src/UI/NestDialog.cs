@@ -546,7 +546,7 @@ namespace NestingExpert.AddIn.UI
                 _durum.Text = Loc.T("Gate_GraceExpired");
                 return;
             }
-            _durum.Text = Loc.F("Gate_TrialCountUp", 5, "https://vendor.example");
+            _durum.Text = Loc.F("Gate_TrialCountUp", Trial.MaxOutputs, "https://vendor.example");
         }
 
         /// <summary>
@@ -573,7 +573,7 @@ namespace NestingExpert.AddIn.UI
                 return "";
             }
             var hak = Trial.Durum();
-            return "  ·  " + Loc.F("Gate_TrialLeft", hak.OutputsLeft, 5);
+            return "  ·  " + Loc.F("Gate_TrialLeft", hak.OutputsLeft, Trial.MaxOutputs);
         }
 
         /// <summary>Cikti hakki yoksa butonlari tazeler ve nedeni gosterir.</summary>
@@ -775,15 +775,15 @@ namespace NestingExpert.AddIn.UI
         // ---------- Proje ----------
 
         /// <summary>Proje dosyasi secim filtresi.</summary>
-        private static string ProjeFiltresi => Loc.T("Prj_Filter") + " (*.nexproj)|*.nexproj";
+        private static string ProjeFiltresi => Loc.T("Prj_Filter") + $" (*{NestProject.Extension})|*{NestProject.Extension}";
 
         private void ProjeKaydet()
         {
             using var dialog = new SaveFileDialog
             {
                 Filter = ProjeFiltresi,
-                DefaultExt = ".nexproj",
-                FileName = $"{OutputNames.Temiz(_job.Name)}.nexproj"
+                DefaultExt = NestProject.Extension,
+                FileName = OutputNames.Temiz(_job.Name) + NestProject.Extension
             };
             if (dialog.ShowDialog(this) != DialogResult.OK)
             {

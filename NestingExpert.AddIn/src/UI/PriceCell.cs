@@ -44,7 +44,7 @@ namespace NestingExpert.AddIn.UI
         {
             // Only the format-error key takes an argument. It shows a sample amount written with
             // this culture's separators. Every other key is plain text.
-            return anahtar == "Price_Err_Format"
+            return anahtar == PriceText.ErrFormat
                 ? Loc.F(anahtar, PriceText.Format(625300, kultur)) : Loc.T(anahtar);
         }
     }

@@ -39,7 +39,7 @@ namespace NestingExpert.AddIn.Update
                 // Ten-second timeout bounds the background task when the site does not respond.
                 using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) })
                 {
-                    http.DefaultRequestHeaders.UserAgent.ParseAdd("Nesting Expert/" + Product.Version);
+                    http.DefaultRequestHeaders.UserAgent.ParseAdd(Product.Name + "/" + Product.Version);
                     var url = string.IsNullOrEmpty(TestUrl) ? Product.VersionCheckUrl : TestUrl;
                 var body = await http.GetStringAsync(url).ConfigureAwait(false);
                     using (var doc = JsonDocument.Parse(body))

@@ -19,16 +19,16 @@ namespace NestingExpert.Core.Dxf {
                 foreach (KeyValuePair<string, int> u in doc.UnsupportedEntities) {
                     r.Warnings.Add(Loc.F("Sw_UnsupportedEnt", u.Key, u.Value));
                 }
-                var loops = DxfGeometry.ClosedLoops(doc, 0.05, 24);
+                var loops = DxfGeometry.ClosedLoops(doc, DxfGeometry.DefaultWeldTolerance, DxfGeometry.DefaultArcSteps);
                 if (loops.Count == 0) {
                     return Hata(r, Loc.F("Imp_Failed", name, Loc.T("Sw_NoClosedContour")));
                 }
                 // Coverage is checked against the first loop only, so the loop order from
                 // ClosedLoops decides which contour counts as the outer one.
-                double cover = DxfGeometry.OuterCoverage(doc, loops[0], 24);
+                double cover = DxfGeometry.OuterCoverage(doc, loops[0], DxfGeometry.DefaultArcSteps);
                 // Below 90% coverage the drawing is rejected rather than nesting a part whose
                 // outline lost pieces; 0.874 reports as 87.
-                if (cover < 0.90) {
+                if (cover < DxfGeometry.OuterCoverageThreshold) {
                     return Hata(r, Loc.F("Imp_Failed", name, Loc.F("Sw_OuterContourLost", Math.Round(cover * 100))));
                 }
                 List<Point2> outer = DxfGeometry.Simplify(loops[0], 0.2);

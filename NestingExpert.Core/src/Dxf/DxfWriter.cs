@@ -22,16 +22,16 @@ public sealed class DxfLayoutInput {
 /// <summary>Kullanıcının seçip kaydettiği DXF katmanları (ad + AutoCAD renk indeksi, 1..255).</summary>
 public sealed class DxfLayers {
     [JsonPropertyName("sheet")]
-    public string Sheet { get; set; } = "NEST_SHEET";
+    public string Sheet { get; set; } = DxfWriter.LayerSheet;
 
     [JsonPropertyName("outer")]
-    public string Outer { get; set; } = "NEST_OUTER";
+    public string Outer { get; set; } = DxfWriter.LayerOuter;
 
     [JsonPropertyName("inner")]
-    public string Inner { get; set; } = "NEST_INNER";
+    public string Inner { get; set; } = DxfWriter.LayerInner;
 
     [JsonPropertyName("text")]
-    public string Text { get; set; } = "NEST_TEXT";
+    public string Text { get; set; } = DxfWriter.LayerText;
 
     [JsonPropertyName("sheet_color")]
     public int SheetColor { get; set; } = 8;
@@ -47,10 +47,10 @@ public sealed class DxfLayers {
 
     public DxfLayers Clean() {
         return new DxfLayers {
-            Sheet = Ad(Sheet, "NEST_SHEET"),
-            Outer = Ad(Outer, "NEST_OUTER"),
-            Inner = Ad(Inner, "NEST_INNER"),
-            Text = Ad(Text, "NEST_TEXT"),
+            Sheet = Ad(Sheet, DxfWriter.LayerSheet),
+            Outer = Ad(Outer, DxfWriter.LayerOuter),
+            Inner = Ad(Inner, DxfWriter.LayerInner),
+            Text = Ad(Text, DxfWriter.LayerText),
             SheetColor = Renk(SheetColor),
             OuterColor = Renk(OuterColor),
             InnerColor = Renk(InnerColor),

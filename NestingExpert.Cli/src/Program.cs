@@ -266,7 +266,7 @@ namespace NestingExpert.Cli
             var parts = new System.Collections.Generic.List<IModelDoc2>();
             if (doc is AssemblyDoc asm)
             {
-                var comps = ((IAssemblyDoc)asm).GetComponents(false) as object[] ?? Array.Empty<object>();
+                var comps = asm.GetComponents(false) as object[] ?? Array.Empty<object>();
                 foreach (var c in comps.OfType<IComponent2>())
                 {
                     // Suppressed and envelope components are left out, and only part documents are
@@ -426,7 +426,7 @@ namespace NestingExpert.Cli
             {
                 // Sheets count as matching when width and height each differ by less than 0.5 mm,
                 // so 3050x2050 matches 3050.3x2049.8.
-                bool haveType = System.Linq.Enumerable.Any(settings.Sheets,
+                bool haveType = settings.Sheets.Any(
                     x => Math.Abs(x.WidthMm - s.WidthMm) < 0.5 && Math.Abs(x.HeightMm - s.HeightMm) < 0.5);
                 // Each missing sheet gets an Id of its own and is inserted at index 0, so with several missing sheets the
                 // last one in the job ends up first.
@@ -553,7 +553,7 @@ namespace NestingExpert.Cli
             {
                 Console.WriteLine($"    net agirlik  : {cost.PartWeightKg:N1} kg");
                 Console.WriteLine($"    brut (levha) : {cost.SheetWeightKg:N1} kg");
-                Console.WriteLine($"    FIRE         : {cost.ScrapWeightKg:N1} kg  ({NestingExpert.Core.Cost.CostModel.Money(cost.ScrapCost, "")})");
+                Console.WriteLine($"    FIRE         : {cost.ScrapWeightKg:N1} kg  ({NestingExpert.Core.Cost.CostModel.Money(cost.ScrapCost)})");
             }
             foreach (var n in cost.Notes) Console.WriteLine("    not: " + n);
             foreach (var n in r.Notes) Console.WriteLine("    not: " + n.Display);

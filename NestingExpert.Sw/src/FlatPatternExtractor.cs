@@ -107,7 +107,7 @@ namespace NestingExpert.Sw
         {
             var plate = NewFp(doc);
             // A null body array is treated as no bodies.
-            var bodies = ((object[])((IPartDoc)(PartDoc)doc).GetBodies2((int)swBodyType_e.swSolidBody, true) ?? new object[0])
+            var bodies = ((object[])((IPartDoc)doc).GetBodies2((int)swBodyType_e.swSolidBody, true) ?? new object[0])
                 .OfType<IBody2>().ToList();
             if (bodies.Count == 0) { plate.Warnings.Add(Loc.T("Sw_NoSolidBody")); return plate; }
             // With several bodies only a warning is added, and extraction goes on with one of

@@ -54,10 +54,9 @@ namespace NestingExpert.AddIn.Commands
                         Product.Caption, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             }
 
-            var warnings = scan.Warnings;
             // An unsaved document has an empty path, which gives an empty job name and source
             // document.
-            var job = settings.ToJob(Path.GetFileNameWithoutExtension(model.GetPathName()), scan.Parts, warnings);
+            var job = settings.ToJob(Path.GetFileNameWithoutExtension(model.GetPathName()), scan.Parts, scan.Warnings);
             job.SourceDocument = model.GetPathName();
             using (var dlg = new NestDialog(job, settings) { Holes = scan.Holes })
             {

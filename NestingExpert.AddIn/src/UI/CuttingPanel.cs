@@ -21,15 +21,15 @@ namespace NestingExpert.AddIn.UI
         private static readonly Color Uyari = Calvedor.Sw.Ui.UiColor.WarnFill;
         private readonly ComboBox _method = new();
         private readonly Label _methodInfo = new();
-        private readonly NumericUpDown _tool = Num(0, 50, (decimal)0.1);
-        private readonly NumericUpDown _gapX = Num(0, 200, (decimal)0.5);
-        private readonly NumericUpDown _gapY = Num(0, 200, (decimal)0.5);
+        private readonly NumericUpDown _tool = Num(0, 50, 0.1m);
+        private readonly NumericUpDown _gapX = Num(0, 200, 0.5m);
+        private readonly NumericUpDown _gapY = Num(0, 200, 0.5m);
         private readonly NumericUpDown _mL = Num(0, 300, 1), _mR = Num(0, 300, 1),
                                        _mB = Num(0, 300, 1), _mT = Num(0, 300, 1);
         private readonly CheckBox _rot90 = new() { Text = "90°", AutoSize = true };
         private readonly CheckBox _rot180 = new() { Text = "180°", AutoSize = true };
         private readonly CheckBox _bridges = new() { Text = Core.Localization.Loc.T("Fld_Bridges"), AutoSize = true  };
-        private readonly NumericUpDown _bridgeW = Num((decimal)0.5, 50, (decimal)0.5);
+        private readonly NumericUpDown _bridgeW = Num(0.5m, 50, 0.5m);
         private readonly NumericUpDown _bridgeN = Num(1, 12, 1);
         private readonly Label _notes = new() { AutoSize = false  };
         private readonly Panel _icerik = new() { Dock = DockStyle.Fill, AutoScroll = true  };
@@ -110,8 +110,8 @@ namespace NestingExpert.AddIn.UI
             Controls.Add(_icerik);
             Controls.Add(notesPanel);
 
-            foreach (Control c in new Control[] { _tool, _gapX, _gapY, _mL, _mR, _mB, _mT, _bridgeW, _bridgeN })
-                ((NumericUpDown)c).ValueChanged += (_, _) => Dokun();
+            foreach (NumericUpDown c in new[] { _tool, _gapX, _gapY, _mL, _mR, _mB, _mT, _bridgeW, _bridgeN })
+                c.ValueChanged += (_, _) => Dokun();
             foreach (CheckBox c in new[] { _rot90, _rot180, _bridges })
                 c.CheckedChanged += (_, _) => Dokun();
 

@@ -113,9 +113,7 @@ namespace NestingExpert.Core.Dxf
             NestingExpert.Core.Contract.Point2>> ClosedLoops(DxfDocument doc,
             double weldTolerance = DefaultWeldTolerance, int arcSteps = DefaultArcSteps)
         {
-            var segs = ScaledSegments(doc, arcSteps);
-
-            return LoopsFromSegments(segs, weldTolerance);
+            return LoopsFromSegments(ScaledSegments(doc, arcSteps), weldTolerance);
         }
 
         private static System.Collections.Generic.List<Seg> ScaledSegments(

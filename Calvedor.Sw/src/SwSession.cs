@@ -94,14 +94,14 @@ namespace Calvedor.Sw
             catch (COMException) { /* not registered in the running object table */ }
 
             // Nothing on COM: is a process there that is just not answering yet?
-            Stopwatch sw2 = Stopwatch.StartNew();
+            Stopwatch waited = Stopwatch.StartNew();
             // The poll runs only while a SLDWORKS process exists. If the process exits mid-wait,
             // the loop ends early and the result is NoInstance, not Unreachable.
             while (SolidWorksProcessCount() > 0)
             {
                 // The timeout is checked before each sleep, so the wait can run up to about one
                 // 500 ms step past settleTimeout.
-                if (sw2.Elapsed > settleTimeout) break;
+                if (waited.Elapsed > settleTimeout) break;
                 System.Threading.Thread.Sleep(500);   // COM can lag the process by a few seconds.
                 try
                 {
@@ -147,7 +147,7 @@ namespace Calvedor.Sw
                 object obj = Activator.CreateInstance(t);
                 if (!(obj is SolidWorks.Interop.sldworks.ISldWorks sw)) { error = "SOLIDWORKS started but its COM interface could not be obtained."; return null; }
 
-                Stopwatch sw2 = Stopwatch.StartNew();
+                Stopwatch waited = Stopwatch.StartNew();
                 while (true)
                 {
                     // A non-empty revision string is the readiness signal; COMException while the
@@ -155,7 +155,7 @@ namespace Calvedor.Sw
                     try { if (!string.IsNullOrEmpty(sw.RevisionNumber())) break; }
                     catch (COMException) { /* still initializing */ }
 
-                    if (sw2.Elapsed > startupTimeout)
+                    if (waited.Elapsed > startupTimeout)
                     {
                         error = "SOLIDWORKS did not become ready within " + startupTimeout.TotalSeconds.ToString("0") + " seconds.";
                         // An instance that never became ready is asked to exit, waited for and

@@ -165,9 +165,9 @@ namespace NestingExpert.Cli
                         }
 
                         // Tara
-                        var sw2 = System.Diagnostics.Stopwatch.StartNew();
+                        var scanTimer = System.Diagnostics.Stopwatch.StartNew();
                         ScanResult scan = JobBuilder.Scan(sw.App, doc, m => Info("  " + m));
-                        Info($"tarama: {sw2.ElapsedMilliseconds} ms · {scan.TotalComponents} bilesen");
+                        Info($"tarama: {scanTimer.ElapsedMilliseconds} ms · {scan.TotalComponents} bilesen");
 
                         foreach (var n in scan.SkippedNonSheetMetal) Warn("sac degil, atlandi: " + n);
                         foreach (var w in scan.Warnings) Warn(w);

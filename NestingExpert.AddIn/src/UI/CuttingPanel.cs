@@ -66,16 +66,16 @@ namespace NestingExpert.AddIn.UI
                 Row(Core.Localization.Loc.T("Rep_GapY"), _gapY),
                 Only(Hint(Core.Localization.Loc.T("Hint_Gaps"))))));
 
-            var m2 = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
+            var paylar = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
             foreach (var (ad, n) in new[]
             { (Core.Localization.Loc.T("Fld_Left"), _mL), (Core.Localization.Loc.T("Fld_Right"), _mR),
               (Core.Localization.Loc.T("Fld_Bottom"), _mB), (Core.Localization.Loc.T("Fld_Top"), _mT) })
             {
-                m2.Controls.Add(new Label { Text = ad, AutoSize = true,
+                paylar.Controls.Add(new Label { Text = ad, AutoSize = true,
                     Margin = new Padding(6, 7, 2, 0) });
-                m2.Controls.Add(n);
+                paylar.Controls.Add(n);
             }
-            root.Controls.Add(Group(Core.Localization.Loc.T("Grp_Margins"), Rows(Only(m2),
+            root.Controls.Add(Group(Core.Localization.Loc.T("Grp_Margins"), Rows(Only(paylar),
                 Only(Hint(Core.Localization.Loc.T("Hint_Margins"))))));
 
             var r = new FlowLayoutPanel { AutoSize = true, WrapContents = false };

@@ -104,18 +104,18 @@ namespace NestingExpert.Core.Contract
         {
             if (AllowedRotations == null || AllowedRotations.Count == 0) return;
             // -90° / 450° gibi açılar 270° / 90° sayılır.
-            var ge = AllowedRotations
+            var atilan = AllowedRotations
                 .Where(a => !DikMi(a))
                 .Select(TamTura)
                 .Distinct()
                 .OrderBy(d => d)
                 .ToList();
-            if (ge.Count == 0) return;
+            if (atilan.Count == 0) return;
             // Kept angles are not normalised, so -90 stays -90 in the list.
             AllowedRotations = AllowedRotations.Where(DikMi).ToList();
             // Dropped angles are listed normalised and once each, so 45 and 405 both show as
             // "45°".
-            notes.Add(Loc.F("Vld_RotationDropped", string.Join(", ", ge.Select(d => d.ToString("0") + "°"))));
+            notes.Add(Loc.F("Vld_RotationDropped", string.Join(", ", atilan.Select(d => d.ToString("0") + "°"))));
         }
 
         static double TamTura(double a)

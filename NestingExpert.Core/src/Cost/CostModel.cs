@@ -89,9 +89,9 @@ namespace NestingExpert.Core.Cost
                 if (parts.Count == 0) continue;
                 anyLayout = true;
 
-                var tlk = parts[0];
-                var matSpec  = Match(sheet?.Material, library) ?? Match(tlk.Material, library);
-                double layThk = sheet != null && sheet.ThicknessMm > 0 ? sheet.ThicknessMm : tlk.ThicknessMm;
+                var first = parts[0];
+                var matSpec  = Match(sheet?.Material, library) ?? Match(first.Material, library);
+                double layThk = sheet != null && sheet.ThicknessMm > 0 ? sheet.ThicknessMm : first.ThicknessMm;
 
                 double sheetPartKg = 0;
                 foreach (var p in parts)
@@ -143,13 +143,13 @@ namespace NestingExpert.Core.Cost
 
         public static double NetAreaMm2(NestPart part, IReadOnlyDictionary<int, List<List<Point2>>> holes)
         {
-            double a = Math.Abs(DxfAreaOf(part.OuterContour));
+            double a = Math.Abs(SignedArea(part.OuterContour));
             if (holes != null && holes.TryGetValue(part.Id, out var hs))
-                a -= hs.Sum(h => Math.Abs(DxfAreaOf(h)));
+                a -= hs.Sum(h => Math.Abs(SignedArea(h)));
             return Math.Max(0, a);
         }
 
-        internal static double DxfAreaOf(IReadOnlyList<Point2> pts)
+        internal static double SignedArea(IReadOnlyList<Point2> pts)
         {
             if (pts == null || pts.Count < 3) return 0.0;
             double a = 0.0;

@@ -24,18 +24,18 @@ namespace NestingExpert.Core.Cost
 
         static NestSheet Fiyatla(NestSheet s, IList<string> notes, IEnumerable<MaterialSpec> library)
         {
-            var out_ = new NestSheet
+            var fiyatli = new NestSheet
             {
                 Id = s.Id, Label = s.Label, WidthMm = s.WidthMm, HeightMm = s.HeightMm,
                 Stock = s.Stock, Cost = s.Cost, Material = s.Material,
                 ThicknessMm = s.ThicknessMm, PricePerKg = s.PricePerKg,
             };
-            if (s.PricePerKg <= 0) return out_;        // Cost neyse odur — degistirme
+            if (s.PricePerKg <= 0) return fiyatli;        // Cost neyse odur — degistirme
             var spec = CostModel.Match(s.Material, library);
             if (spec == null || spec.DensityGPerCm3 <= 0 || s.ThicknessMm <= 0)
-            { notes.Add(Loc.F("Sht_KgPriceUnusable", s.Label)); return out_; }
-            out_.Cost = (long)Math.Round(WeightKg(s, spec.DensityGPerCm3) * s.PricePerKg);
-            return out_;
+            { notes.Add(Loc.F("Sht_KgPriceUnusable", s.Label)); return fiyatli; }
+            fiyatli.Cost = (long)Math.Round(WeightKg(s, spec.DensityGPerCm3) * s.PricePerKg);
+            return fiyatli;
         }
 
         // Ayni et ve ayni malzeme ailesi = ayni sac

@@ -101,7 +101,7 @@ public static class DxfWriter {
         DxfLayers katman = (input.Layers ?? new DxfLayers()).Clean();
         int atlanan = 0;
         // Parça id'sine göre bir kez hesaplanan yazı noktası ve yarıçapı.
-        var iler = new Dictionary<int, (bool Var, Point2 Nokta, double Yaricap)>();
+        var yerler = new Dictionary<int, (bool Var, Point2 Nokta, double Yaricap)>();
         Header(w, input.SheetWidthMm, input.SheetHeightMm);
         Tables(w, katman);
         w.Write("  0\nSECTION\n  2\nENTITIES\n");
@@ -137,20 +137,20 @@ public static class DxfWriter {
                 }
             }
             if (withLabels && input.Names.TryGetValue(p.PartId, out string ad)) {
-                if (!iler.TryGetValue(p.PartId, out var il)) {
-                    il = (DxfGeometry.TryLabelPoint(outer, holes, out Point2 n, out double r), n, r);
-                    iler[p.PartId] = il;
+                if (!yerler.TryGetValue(p.PartId, out var yer)) {
+                    yer = (DxfGeometry.TryLabelPoint(outer, holes, out Point2 n, out double r), n, r);
+                    yerler[p.PartId] = yer;
                 }
-                double yazi = YaziBoyu(ad, il.Yaricap);
+                double yazi = YaziBoyu(ad, yer.Yaricap);
                 // A part whose label point could not be found, or whose label would be under the
                 // minimum height, is counted as skipped and not written.
-                if (!il.Var || yazi < MinLabelHeightMm) {
+                if (!yer.Var || yazi < MinLabelHeightMm) {
                     atlanan++;
                 } else {
                     // The label point is moved with the outer contour as reference, the same as
                     // the holes.
-                    Point2 sol = Transform(new[] { il.Nokta }, p, outer)[0];
-                    Text(w, katman.Text, ad, sol.X, sol.Y, yazi);
+                    Point2 konum = Transform(new[] { yer.Nokta }, p, outer)[0];
+                    Text(w, katman.Text, ad, konum.X, konum.Y, yazi);
                 }
             }
         }

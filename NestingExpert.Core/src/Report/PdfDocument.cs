@@ -186,13 +186,13 @@ namespace NestingExpert.Core.Report
             Obj(4, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding " + enc + " >>");
             for (int i = 0; i < pageCount; i++)
             {
-                int pig = 5 + i * 2, cig = pig + 1;
-                Obj(pig, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + N(WidthPt) + " " + N(HeightPt)
-                    + "] /Resources << /Font << /F1 3 0 R /F2 4 0 R >> >> /Contents " + cig + " 0 R >>");
+                int sayfaNesnesi = 5 + i * 2, akisNesnesi = sayfaNesnesi + 1;
+                Obj(sayfaNesnesi, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + N(WidthPt) + " " + N(HeightPt)
+                    + "] /Resources << /Font << /F1 3 0 R /F2 4 0 R >> >> /Contents " + akisNesnesi + " 0 R >>");
                 string icerik = i < _pages.Count ? _pages[i] : "";
                 var bytes = Latin1(icerik);
                 offsets.Add(buf.Position);
-                Put(cig + " 0 obj\n<< /Length " + bytes.Length + " >>\nstream\n");
+                Put(akisNesnesi + " 0 obj\n<< /Length " + bytes.Length + " >>\nstream\n");
                 buf.Write(bytes, 0, bytes.Length);
                 Put("\nendstream\nendobj\n");
             }

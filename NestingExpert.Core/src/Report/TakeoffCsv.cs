@@ -31,7 +31,7 @@ namespace NestingExpert.Core.Report
             void Satir(IEnumerable<string> alanlar) => sb.Append(string.Join(ayrac, alanlar)).Append("\r\n");
 
             Satir(new[] { Loc.T("Col_Part"), Loc.T("Col_Material"), Loc.T("Col_Thickness"),
-                Loc.T("Rep_ColOrdered"), Loc.T("Rep_ColCut"), Loc.T("Rep_ColRework"), Loc.T("Rep_CutLength"),
+                Loc.T("Rep_ColOrdered"), Loc.T("Rep_ColCut"), Loc.T("Rep_ColNetKg"), Loc.T("Rep_CutLength"),
                 Loc.T("Rep_Pierces"), Loc.T("Csv_UnitCost"), Loc.T("Csv_TotalCost") }
                 .Select(a => Alan(a, ayrac)));
             var parcalar = job.Parts.ToDictionary(p => p.Id, p => p);

@@ -1,13 +1,20 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.Json;
 using System.Windows.Forms;
 using Calvedor.Sw;
 using NestingExpert.AddIn.Licensing;
+using NestingExpert.AddIn.UI;
 using NestingExpert.Core;
 using NestingExpert.Core.Contract;
+using NestingExpert.Core.Cost;
 using NestingExpert.Core.Dxf;
+using NestingExpert.Core.Report;
 using NestingExpert.Core.Settings;
 using NestingExpert.Sw;
 using SolidWorks.Interop.sldworks;
@@ -29,7 +36,7 @@ namespace NestingExpert.Cli
 
         private static int Main(string[] args)
         {
-            Console.OutputEncoding = System.Text.Encoding.UTF8;
+            Console.OutputEncoding = Encoding.UTF8;
             NestingIdentity.Kur();
             NestSettings.Load();
 
@@ -165,7 +172,7 @@ namespace NestingExpert.Cli
                         }
 
                         // Tara
-                        var scanTimer = System.Diagnostics.Stopwatch.StartNew();
+                        var scanTimer = Stopwatch.StartNew();
                         ScanResult scan = JobBuilder.Scan(sw.App, doc, m => Info("  " + m));
                         Info($"tarama: {scanTimer.ElapsedMilliseconds} ms · {scan.TotalComponents} bilesen");
 
@@ -181,11 +188,11 @@ namespace NestingExpert.Cli
                             ToolDiameterMm = tool,
                             PartGapXMm = gapX,   // --gap X/Y ayrıdır
                             PartGapYMm = gapY,
-                            AllowedRotations = new System.Collections.Generic.List<double> { 0, 90, 180, 270 },
+                            AllowedRotations = new List<double> { 0, 90, 180, 270 },
                         };
                         cutting.SetUniformMargin(margin);
 
-                        var sheets = new System.Collections.Generic.List<NestSheet>
+                        var sheets = new List<NestSheet>
                         { new NestSheet { Id = 0, Label = $"{sheetW:0}x{sheetH:0}", WidthMm = sheetW, HeightMm = sheetH, Stock = 999, Cost = sheetCost, ThicknessMm = sheetT } };
 
                         var job = JobBuilder.Build(doc, scan, sheets, cutting);
@@ -262,8 +269,8 @@ namespace NestingExpert.Cli
         {
             // Montajın içindeki BENZERSİZ dokümanlar — aynı parça birden çok
             // örnek verildiyse yalnız bir kez raporlanır.
-            var seen = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var parts = new System.Collections.Generic.List<IModelDoc2>();
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var parts = new List<IModelDoc2>();
             if (doc is AssemblyDoc asm)
             {
                 var comps = asm.GetComponents(false) as object[] ?? Array.Empty<object>();
@@ -316,17 +323,17 @@ namespace NestingExpert.Cli
             string svc = FindSolver();
             if (svc == null) { error = "nesting-svc.exe bulunamadi."; return null; }
 
-            var psi = new System.Diagnostics.ProcessStartInfo(svc)
+            var psi = new ProcessStartInfo(svc)
             {
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
                 UseShellExecute = false, CreateNoWindow = true,
-                StandardOutputEncoding = new System.Text.UTF8Encoding(false)
+                StandardOutputEncoding = new UTF8Encoding(false)
             };
 
-            using (var p = System.Diagnostics.Process.Start(psi))
+            using (var p = Process.Start(psi))
             {
                 // BOM'SUZ UTF-8 baytları.
-                byte[] bytes = new System.Text.UTF8Encoding(false).GetBytes(jobJson);
+                byte[] bytes = new UTF8Encoding(false).GetBytes(jobJson);
 
                 // Tanılama: NEX_DUMP_JOB tanımlıysa gönderilen iş emri o dosyaya dökülür.
                 string rec = Environment.GetEnvironmentVariable(SolverProcess.DumpEnvVar);
@@ -392,13 +399,13 @@ namespace NestingExpert.Cli
             switch (which)
             {
                 case "about":
-                    using (var form = new NestingExpert.AddIn.UI.AboutForm()) form.ShowDialog();
+                    using (var form = new AboutForm()) form.ShowDialog();
                     break;
                 case "settings":
-                    using (var form = new NestingExpert.AddIn.UI.SettingsForm()) form.ShowDialog();
+                    using (var form = new SettingsForm()) form.ShowDialog();
                     break;
                 case "license":
-                    using (var form = new NestingExpert.AddIn.UI.LicenseForm()) form.ShowDialog();
+                    using (var form = new LicenseForm()) form.ShowDialog();
                     break;
                 default:
                     Err("Bilinmeyen pencere: " + which + " (nest|settings|license|about)");
@@ -415,7 +422,7 @@ namespace NestingExpert.Cli
             try
             {
                 var json = File.ReadAllText(jobPath);
-                job = System.Text.Json.JsonSerializer.Deserialize<NestJob>(json, JsonContract.Options);
+                job = JsonSerializer.Deserialize<NestJob>(json, JsonContract.Options);
             }
             catch (Exception ex) { Err("Is emri okunamadi: " + ex.Message); return 2; }
 
@@ -437,7 +444,7 @@ namespace NestingExpert.Cli
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            using (var dlg = new NestingExpert.AddIn.UI.NestDialog(job, settings))
+            using (var dlg = new NestDialog(job, settings))
             {
                 dlg.AutoRun = autoRun;
                 Application.Run(dlg);
@@ -454,7 +461,7 @@ namespace NestingExpert.Cli
             if (!File.Exists(path)) { Err("Is emri bulunamadi: " + path); return 2; }
 
             NestJob job;
-            try { job = System.Text.Json.JsonSerializer.Deserialize<NestJob>(File.ReadAllText(path), JsonContract.Options); }
+            try { job = JsonSerializer.Deserialize<NestJob>(File.ReadAllText(path), JsonContract.Options); }
             catch (Exception ex) { Err("Is emri okunamadi: " + ex.Message); return 2; }
 
             Info($"is emri: {Path.GetFileName(path)} · {job.Parts.Count} tip, " +
@@ -474,15 +481,15 @@ namespace NestingExpert.Cli
 
             // There is no scan when working from a saved job, so an empty ScanResult is passed and
             // no holes are available to the writers.
-            if (dxfDir != null && res.Success) { if (!CiktiKapisi()) return 6; WriteDxf(dxfDir, job, new NestingExpert.Sw.ScanResult(), res); Gate.CiktiYazildi(); }
-            if (pdfFile != null && res.Success) { if (!CiktiKapisi()) return 6; WritePdf(pdfFile, job, new NestingExpert.Sw.ScanResult(), res); Gate.CiktiYazildi(); }
+            if (dxfDir != null && res.Success) { if (!CiktiKapisi()) return 6; WriteDxf(dxfDir, job, new ScanResult(), res); Gate.CiktiYazildi(); }
+            if (pdfFile != null && res.Success) { if (!CiktiKapisi()) return 6; WritePdf(pdfFile, job, new ScanResult(), res); Gate.CiktiYazildi(); }
             return res.Success ? 0 : 5;
         }
 
         // Her çıktı dosyasından önce deneme hakkını denetler.
         private static bool CiktiKapisi()
         {
-            if (NestingExpert.AddIn.Licensing.Gate.CiktiAlabilir(out var odeme)) return true;
+            if (Gate.CiktiAlabilir(out var odeme)) return true;
             // Çözüm çalıştı, bu çıktı atlanıyor --- sessizce değil söylenerek.
             Err("Ucretsiz cikti hakki doldu: " + odeme + "  (cozum calisti, kalan cikti yazilmadi)");
             return false;
@@ -490,14 +497,14 @@ namespace NestingExpert.Cli
 
         private static void WritePdf(string path, NestJob job, ScanResult scan, NestResult res)
         {
-            var cost = NestingExpert.Core.Cost.CostModel.Summarise(job, res, null, scan.Holes);
-            var rpt = new NestingExpert.Core.Report.ReportInput
+            var cost = CostModel.Summarise(job, res, null, scan.Holes);
+            var rpt = new ReportInput
             {
                 Job = job, Result = res, Cost = cost, Holes = scan.Holes,
-                GeneratedAt = DateTime.Now.ToString("dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture),
-                Takeoff = NestingExpert.Core.Cost.Takeoff.Compute(job, res, scan.Holes, null),
+                GeneratedAt = DateTime.Now.ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture),
+                Takeoff = Takeoff.Compute(job, res, scan.Holes, null),
             };
-            NestingExpert.Core.Report.NestReport.Write(path, rpt);
+            NestReport.Write(path, rpt);
             Info("PDF: " + path);
         }
 
@@ -508,7 +515,7 @@ namespace NestingExpert.Cli
             // job.
             var contours = job.Parts.ToDictionary(p => p.Id, p => p.OuterContour);
             var names = job.Parts.ToDictionary(p => p.Id, p => p.Name);
-            var files = NestingExpert.Core.OutputNames.DxfFiles(job, res);
+            var files = OutputNames.DxfFiles(job, res);
 
             int n = 0;
             foreach (var lay in res.Layouts)
@@ -533,7 +540,7 @@ namespace NestingExpert.Cli
         /// <summary>
         /// Holes default to null for saved jobs, so the cost summary then works without hole data.
         /// </summary>
-        private static void Report(NestResult r, NestJob job, System.Collections.Generic.IReadOnlyDictionary<int, System.Collections.Generic.List<System.Collections.Generic.List<NestingExpert.Core.Contract.Point2>>> holes = null)
+        private static void Report(NestResult r, NestJob job, IReadOnlyDictionary<int, List<List<Point2>>> holes = null)
         {
             Console.WriteLine();
             Console.WriteLine("  SONUC");
@@ -546,14 +553,14 @@ namespace NestingExpert.Cli
             Console.WriteLine($"    sure         : {r.RuntimeMs} ms");
 
             // Fire: parça (net) ve levha (brüt) ağırlığı.
-            var cost = NestingExpert.Core.Cost.CostModel.Summarise(job, r, null, holes);
+            var cost = CostModel.Summarise(job, r, null, holes);
             // The weight and scrap lines appear only when the cost model found a positive part
             // weight.
             if (cost.PartWeightKg > 0)
             {
                 Console.WriteLine($"    net agirlik  : {cost.PartWeightKg:N1} kg");
                 Console.WriteLine($"    brut (levha) : {cost.SheetWeightKg:N1} kg");
-                Console.WriteLine($"    FIRE         : {cost.ScrapWeightKg:N1} kg  ({NestingExpert.Core.Cost.CostModel.Money(cost.ScrapCost)})");
+                Console.WriteLine($"    FIRE         : {cost.ScrapWeightKg:N1} kg  ({CostModel.Money(cost.ScrapCost)})");
             }
             foreach (var n in cost.Notes) Console.WriteLine("    not: " + n);
             foreach (var n in r.Notes) Console.WriteLine("    not: " + n.Display);

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using NestingExpert.AddIn.Licensing;
 using NestingExpert.AddIn.Update;
 using NestingExpert.Core.Localization;
 using NestingExpert.Core.Settings;
@@ -106,7 +107,7 @@ namespace NestingExpert.AddIn.UI
                 _lisans.ButtonText = Loc.T("Abt_ManageLicense");
                 return;
             }
-            NestingExpert.AddIn.Licensing.TrialState d = NestingExpert.AddIn.Licensing.Trial.Durum();
+            TrialState d = Trial.Durum();
             if (d.Expired)
             {
                 _lisans.StatusText = Loc.T("Lic_TrialOver");
@@ -114,8 +115,7 @@ namespace NestingExpert.AddIn.UI
             }
             else
             {
-                _lisans.StatusText = Loc.F("Gate_TrialLeft", d.OutputsLeft,
-                    NestingExpert.AddIn.Licensing.Trial.MaxOutputs);
+                _lisans.StatusText = Loc.F("Gate_TrialLeft", d.OutputsLeft, Trial.MaxOutputs);
                 _lisans.StatusColor = UiColor.Text;
             }
             _lisans.ButtonText = Loc.T("Abt_EnterLicense");

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using NestingExpert.Core.Contract;
+using NestingExpert.Core.Localization;
 using NestingExpert.Core.Settings;
+using Calvedor.Sw.Ui;
 
 namespace NestingExpert.AddIn.UI
 {
@@ -18,7 +20,7 @@ namespace NestingExpert.AddIn.UI
         public event EventHandler? Changed;
 
         private bool _yukleniyor;
-        private static readonly Color Uyari = Calvedor.Sw.Ui.UiColor.WarnFill;
+        private static readonly Color Uyari = UiColor.WarnFill;
         private readonly ComboBox _method = new();
         private readonly Label _methodInfo = new();
         private readonly NumericUpDown _tool = Num(0, 50, 0.1m);
@@ -28,7 +30,7 @@ namespace NestingExpert.AddIn.UI
                                        _mB = Num(0, 300, 1), _mT = Num(0, 300, 1);
         private readonly CheckBox _rot90 = new() { Text = "90°", AutoSize = true };
         private readonly CheckBox _rot180 = new() { Text = "180°", AutoSize = true };
-        private readonly CheckBox _bridges = new() { Text = Core.Localization.Loc.T("Fld_Bridges"), AutoSize = true  };
+        private readonly CheckBox _bridges = new() { Text = Loc.T("Fld_Bridges"), AutoSize = true  };
         private readonly NumericUpDown _bridgeW = Num(0.5m, 50, 0.5m);
         private readonly NumericUpDown _bridgeN = Num(1, 12, 1);
         private readonly Label _notes = new() { AutoSize = false  };
@@ -39,8 +41,8 @@ namespace NestingExpert.AddIn.UI
             Padding = new Padding(12);
             AutoScroll = false;   // şerit (SeritAdi) aşağıda sabit durur
             BackColor = Color.White;
-            Font = Calvedor.Sw.Ui.UiFont.Base;
-            ForeColor = Calvedor.Sw.Ui.UiColor.Text;
+            Font = UiFont.Base;
+            ForeColor = UiColor.Text;
 
             var root = new TableLayoutPanel
             {
@@ -54,43 +56,43 @@ namespace NestingExpert.AddIn.UI
             _method.Width = 200;
             _method.SelectedIndexChanged += MethodChanged;
             _methodInfo.AutoSize = true;
-            _methodInfo.MaximumSize = new System.Drawing.Size(560, 0);
-            _methodInfo.ForeColor = Calvedor.Sw.Ui.UiColor.Muted;
+            _methodInfo.MaximumSize = new Size(560, 0);
+            _methodInfo.ForeColor = UiColor.Muted;
 
-            root.Controls.Add(Group(Core.Localization.Loc.T("Grp_Machine"), Rows(
-                Row(Core.Localization.Loc.T("Fld_Method"), _method), Only(_methodInfo))));
+            root.Controls.Add(Group(Loc.T("Grp_Machine"), Rows(
+                Row(Loc.T("Fld_Method"), _method), Only(_methodInfo))));
 
-            root.Controls.Add(Group(Core.Localization.Loc.T("Grp_Gaps"), Rows(
-                Row(Core.Localization.Loc.T("Fld_Tool"), _tool),
-                Row(Core.Localization.Loc.T("Rep_GapX"), _gapX),
-                Row(Core.Localization.Loc.T("Rep_GapY"), _gapY),
-                Only(Hint(Core.Localization.Loc.T("Hint_Gaps"))))));
+            root.Controls.Add(Group(Loc.T("Grp_Gaps"), Rows(
+                Row(Loc.T("Fld_Tool"), _tool),
+                Row(Loc.T("Rep_GapX"), _gapX),
+                Row(Loc.T("Rep_GapY"), _gapY),
+                Only(Hint(Loc.T("Hint_Gaps"))))));
 
             var paylar = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
             foreach (var (ad, n) in new[]
-            { (Core.Localization.Loc.T("Fld_Left"), _mL), (Core.Localization.Loc.T("Fld_Right"), _mR),
-              (Core.Localization.Loc.T("Fld_Bottom"), _mB), (Core.Localization.Loc.T("Fld_Top"), _mT) })
+            { (Loc.T("Fld_Left"), _mL), (Loc.T("Fld_Right"), _mR),
+              (Loc.T("Fld_Bottom"), _mB), (Loc.T("Fld_Top"), _mT) })
             {
                 paylar.Controls.Add(new Label { Text = ad, AutoSize = true,
                     Margin = new Padding(6, 7, 2, 0) });
                 paylar.Controls.Add(n);
             }
-            root.Controls.Add(Group(Core.Localization.Loc.T("Grp_Margins"), Rows(Only(paylar),
-                Only(Hint(Core.Localization.Loc.T("Hint_Margins"))))));
+            root.Controls.Add(Group(Loc.T("Grp_Margins"), Rows(Only(paylar),
+                Only(Hint(Loc.T("Hint_Margins"))))));
 
             var r = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
-            r.Controls.Add(new Label { Text = Core.Localization.Loc.T("Fld_Rot0"), AutoSize = true, Margin = new Padding(0, 4, 12, 0) });
+            r.Controls.Add(new Label { Text = Loc.T("Fld_Rot0"), AutoSize = true, Margin = new Padding(0, 4, 12, 0) });
             r.Controls.Add(_rot90);
             r.Controls.Add(_rot180);
-            root.Controls.Add(Group(Core.Localization.Loc.T("Grp_Rotation"), Rows(Only(r), Only(Hint(Core.Localization.Loc.T("Hint_Rotation"))))));
+            root.Controls.Add(Group(Loc.T("Grp_Rotation"), Rows(Only(r), Only(Hint(Loc.T("Hint_Rotation"))))));
 
             var brow = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
-            brow.Controls.Add(new Label { Text = Core.Localization.Loc.T("Fld_BridgeWidth"), AutoSize = true, Margin = new Padding(0, 7, 2, 0) });
+            brow.Controls.Add(new Label { Text = Loc.T("Fld_BridgeWidth"), AutoSize = true, Margin = new Padding(0, 7, 2, 0) });
             brow.Controls.Add(_bridgeW);
-            brow.Controls.Add(new Label { Text = Core.Localization.Loc.T("Fld_BridgeCount"), AutoSize = true, Margin = new Padding(12, 7, 2, 0) });
+            brow.Controls.Add(new Label { Text = Loc.T("Fld_BridgeCount"), AutoSize = true, Margin = new Padding(12, 7, 2, 0) });
             brow.Controls.Add(_bridgeN);
-            root.Controls.Add(Group(Core.Localization.Loc.T("Grp_Bridges"), Rows(Only(_bridges), Only(brow),
-                Only(Hint(Core.Localization.Loc.T("Hint_Bridges"))))));
+            root.Controls.Add(Group(Loc.T("Grp_Bridges"), Rows(Only(_bridges), Only(brow),
+                Only(Hint(Loc.T("Hint_Bridges"))))));
 
             _icerik.Controls.Add(root);
 
@@ -143,12 +145,12 @@ namespace NestingExpert.AddIn.UI
 
         private void Kaydir(int delta)
         {
-            int lines = System.Windows.Forms.SystemInformation.MouseWheelScrollLines;
+            int lines = SystemInformation.MouseWheelScrollLines;
             if (lines <= 0) lines = 3;
-            int adim = lines * 20 * System.Math.Sign(delta);
-            System.Drawing.Point mevcut = _icerik.AutoScrollPosition;
-            _icerik.AutoScrollPosition = new System.Drawing.Point(
-                -mevcut.X, System.Math.Max(0, -mevcut.Y - adim));
+            int adim = lines * 20 * Math.Sign(delta);
+            Point mevcut = _icerik.AutoScrollPosition;
+            _icerik.AutoScrollPosition = new Point(
+                -mevcut.X, Math.Max(0, -mevcut.Y - adim));
         }
 
         public CuttingSettings Value
@@ -220,7 +222,7 @@ namespace NestingExpert.AddIn.UI
             MethodInfoGuncelle();
             if (_yukleniyor) return;
             var m = (CuttingMethod)_method.SelectedItem!;
-            if (MessageBox.Show(Core.Localization.Loc.F("Ask_Preset", m, MachinePresets.Describe(m)), Product.Caption, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+            if (MessageBox.Show(Loc.F("Ask_Preset", m, MachinePresets.Describe(m)), Product.Caption, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 Value = MachinePresets.For(m);
             Dokun();
         }
@@ -228,7 +230,7 @@ namespace NestingExpert.AddIn.UI
         private void MethodInfoGuncelle()
         {
             if (_method.SelectedItem is not CuttingMethod m) return;
-            string onay = MachinePresets.IsMeasured(m) ? "" : Core.Localization.Loc.T("Preset_Estimate");
+            string onay = MachinePresets.IsMeasured(m) ? "" : Loc.T("Preset_Estimate");
             _methodInfo.Text = MachinePresets.Describe(m) + onay;
         }
 
@@ -255,16 +257,16 @@ namespace NestingExpert.AddIn.UI
             Isaretle(_mB, girilen.MarginBottomMm, olacak.MarginBottomMm);
             Isaretle(_mT, girilen.MarginTopMm, olacak.MarginTopMm);
 
-            if (notlar.Count == 0) { _notes.ForeColor = Calvedor.Sw.Ui.UiColor.Ok; _notes.Text = Core.Localization.Loc.T("Chk_AllGood"); return; }
-            _notes.ForeColor = Calvedor.Sw.Ui.UiColor.Warn;
-            _notes.Text = "! " + string.Join("\r\n! ", notlar) + "\r\n" + Core.Localization.Loc.T("Chk_Marked");
+            if (notlar.Count == 0) { _notes.ForeColor = UiColor.Ok; _notes.Text = Loc.T("Chk_AllGood"); return; }
+            _notes.ForeColor = UiColor.Warn;
+            _notes.Text = "! " + string.Join("\r\n! ", notlar) + "\r\n" + Loc.T("Chk_Marked");
         }
 
         private static void Isaretle(NumericUpDown n, double girilen, double olacak)
         {
             bool farkli = Math.Abs(girilen - olacak) > 1e-9;
             n.BackColor = farkli ? Uyari : SystemColors.Window;
-            _tip.SetToolTip(n, farkli ? Core.Localization.Loc.F("Tip_WillChange", girilen, olacak) : "");
+            _tip.SetToolTip(n, farkli ? Loc.F("Tip_WillChange", girilen, olacak) : "");
         }
         private static readonly ToolTip _tip = new() { AutoPopDelay = 8000 };
 
@@ -274,7 +276,7 @@ namespace NestingExpert.AddIn.UI
             Minimum = min, Maximum = max, Increment = step,
             DecimalPlaces = step < 1 ? 1 : 0, Width = 80, TextAlign = HorizontalAlignment.Right
         };
-        private static Label Hint(string t) => new() { Text = t, AutoSize = true, MaximumSize = new System.Drawing.Size(540, 0), ForeColor = Calvedor.Sw.Ui.UiColor.Muted, Margin = new Padding(0, 2, 0, 6) };
+        private static Label Hint(string t) => new() { Text = t, AutoSize = true, MaximumSize = new Size(540, 0), ForeColor = UiColor.Muted, Margin = new Padding(0, 2, 0, 6) };
         // Etiket sabit genişlikte: değerler alt alta tam hizalanıyor.
         private static Control Row(string etiket, Control c)
             => new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 2, 0, 2),
@@ -292,8 +294,8 @@ namespace NestingExpert.AddIn.UI
         {
             var g = new GroupBox { Text = baslik, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 Padding = new Padding(10, 6, 10, 10), Width = 600, Margin = new Padding(0, 0, 0, 10),
-                ForeColor = Calvedor.Sw.Ui.UiColor.Text, Font = Calvedor.Sw.Ui.UiFont.Bold };
-            ic.Font = Calvedor.Sw.Ui.UiFont.Base; ic.ForeColor = Calvedor.Sw.Ui.UiColor.Text;
+                ForeColor = UiColor.Text, Font = UiFont.Bold };
+            ic.Font = UiFont.Base; ic.ForeColor = UiColor.Text;
             ic.Location = g.DisplayRectangle.Location;   // yerlesik degil: Mono'da Fill cocuklu GroupBox her yerlesimde buyuyor
             g.Controls.Add(ic);
             return g;

@@ -29,8 +29,8 @@ namespace NestingExpert.AddIn.UI
         private NestJob _job;
         private NestResult _result;
 
-        public System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<System.Collections.Generic.List<NestingExpert.Core.Contract.Point2>>> Holes { get; set; } =
-            new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<System.Collections.Generic.List<NestingExpert.Core.Contract.Point2>>>();
+        public Dictionary<int, List<List<Point2>>> Holes { get; set; } =
+            new Dictionary<int, List<List<Point2>>>();
 
         private readonly SplitContainer _split;
         private List<NestPart> _tumParcalar;
@@ -180,7 +180,7 @@ namespace NestingExpert.AddIn.UI
             _sheets.AutoGenerateColumns = false;
             _sheets.AllowUserToAddRows = true;
             _sheets.RowHeadersVisible = false;
-            _sheets.BackgroundColor = System.Drawing.Color.White;
+            _sheets.BackgroundColor = Color.White;
             _sheets.Columns.AddRange(SacSutunlari());
             _sheets.DataSource = new BindingSource { DataSource = _settings.Sheets };
 
@@ -239,7 +239,7 @@ namespace NestingExpert.AddIn.UI
             {
                 return;
             }
-            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            var culture = CultureInfo.CurrentCulture;
             // Mono dogrulamaya PriceCell'in cozdugu tutari (long) verir; o zaten gecerlidir.
             if (e.FormattedValue is long || PriceText.TryParse(e.FormattedValue as string, culture, out _, out var notu))
             {
@@ -263,7 +263,7 @@ namespace NestingExpert.AddIn.UI
                 return;
             }
             e.Handled = true;
-            var okunan = SheetCatalog.ParseTable(Clipboard.GetText(), System.Globalization.CultureInfo.CurrentCulture, out var notlar);
+            var okunan = SheetCatalog.ParseTable(Clipboard.GetText(), CultureInfo.CurrentCulture, out var notlar);
             var sonraki = _settings.Sheets.Count == 0 ? 0 : _settings.Sheets.Max(s => s.Id) + 1;
             foreach (var sheet in okunan)
             {
@@ -376,7 +376,7 @@ namespace NestingExpert.AddIn.UI
             // Dahil kutusu tiklanabilsin diye grid salt okunur degil.
             _parts.ReadOnly = false;
             _parts.RowHeadersVisible = false;
-            _parts.BackgroundColor = System.Drawing.Color.White;
+            _parts.BackgroundColor = Color.White;
 
             var dahil = new DataGridViewCheckBoxColumn
             {
@@ -760,7 +760,7 @@ namespace NestingExpert.AddIn.UI
             var satirlar = sonuc.Where(r => r.Count > 0).Take(3).Select(r =>
             {
                 var levha = string.IsNullOrWhiteSpace(r.Sheet.Label)
-                    ? string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0}x{1:0}", r.Sheet.WidthMm, r.Sheet.HeightMm)
+                    ? string.Format(CultureInfo.InvariantCulture, "{0:0}x{1:0}", r.Sheet.WidthMm, r.Sheet.HeightMm)
                     : r.Sheet.Label;
                 return r.AtLeast
                     ? Loc.F("Msg_CapacityAtLeast", levha, r.Count)
@@ -806,13 +806,13 @@ namespace NestingExpert.AddIn.UI
             {
                 projeDosyasi = NestProject.Load(dialog.FileName);
             }
-            catch (System.IO.IOException)
+            catch (IOException)
             {
                 _durum.ForeColor = UiColor.Error;
                 _durum.Text = Loc.T("Prj_Unreadable");
                 return;
             }
-            catch (System.IO.InvalidDataException e)
+            catch (InvalidDataException e)
             {
                 _durum.ForeColor = UiColor.Error;
                 _durum.Text = e.Message;

@@ -41,7 +41,7 @@ namespace NestingExpert.AddIn.Update
                 {
                     http.DefaultRequestHeaders.UserAgent.ParseAdd(Product.Name + "/" + Product.Version);
                     var url = string.IsNullOrEmpty(TestUrl) ? Product.VersionCheckUrl : TestUrl;
-                var body = await http.GetStringAsync(url).ConfigureAwait(false);
+                    var body = await http.GetStringAsync(url).ConfigureAwait(false);
                     using (var doc = JsonDocument.Parse(body))
                     {
                         var root = doc.RootElement;

@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
+using NestingExpert.Core.Contract;
 
 namespace NestingExpert.Core.Dxf
 {
@@ -13,7 +16,7 @@ namespace NestingExpert.Core.Dxf
         public const double OuterCoverageThreshold = 0.9;
 
         /// <summary>Bir varlığı çizgi parçalarına böler.</summary>
-        public static System.Collections.Generic.IEnumerable<Seg> Tessellate(DxfEntity e,
+        public static IEnumerable<Seg> Tessellate(DxfEntity e,
             int arcSteps = DefaultArcSteps)
         {
             switch (e.Type)
@@ -26,11 +29,11 @@ namespace NestingExpert.Core.Dxf
                     {
                         double cx = e.Num(10), cy = e.Num(20), r = e.Num(40);
                         // Circles get at least 8 segments, whatever arcSteps is.
-                        int n = System.Math.Max(8, arcSteps);
+                        int n = Math.Max(8, arcSteps);
                         var p0 = Polar(cx, cy, r, 0);
                         for (int k = 1; k <= n; k++)
                         {
-                            var p1 = Polar(cx, cy, r, 2 * System.Math.PI * k / n);
+                            var p1 = Polar(cx, cy, r, 2 * Math.PI * k / n);
                             yield return new Seg(p0.X, p0.Y, p1.X, p1.Y);
                             p0 = p1;
                         }
@@ -45,12 +48,12 @@ namespace NestingExpert.Core.Dxf
                         if (a1 < a0) a1 += 360;
                         // Steps scale with the swept angle, with at least 2. With 24 steps, a 90°
                         // arc gets 6 segments.
-                        int n = System.Math.Max(2, (int)System.Math.Ceiling(
+                        int n = Math.Max(2, (int)Math.Ceiling(
                             arcSteps * (a1 - a0) / 360.0));
-                        var p0 = Polar(cx, cy, r, a0 * System.Math.PI / 180);
+                        var p0 = Polar(cx, cy, r, a0 * Math.PI / 180);
                         for (int k = 1; k <= n; k++)
                         {
-                            double a = (a0 + (a1 - a0) * k / n) * System.Math.PI / 180;
+                            double a = (a0 + (a1 - a0) * k / n) * Math.PI / 180;
                             var p1 = Polar(cx, cy, r, a);
                             yield return new Seg(p0.X, p0.Y, p1.X, p1.Y);
                             p0 = p1;
@@ -63,9 +66,9 @@ namespace NestingExpert.Core.Dxf
                         var xs = e.All(10);
                         var ys = e.All(20);
                         // If the x and y counts differ, the extra coordinates are ignored.
-                        int n = System.Math.Min(xs.Count, ys.Count);
+                        int n = Math.Min(xs.Count, ys.Count);
                         if (n < 2) yield break;
-                        var pts = new System.Collections.Generic.List<Pt>(n);
+                        var pts = new List<Pt>(n);
                         for (int i = 0; i < n; i++)
                             pts.Add(new Pt(DxfReader.ParseNum(xs[i]),
                                 DxfReader.ParseNum(ys[i])));
@@ -85,7 +88,7 @@ namespace NestingExpert.Core.Dxf
         }
 
         static Pt Polar(double cx, double cy, double r, double a)
-            => new Pt(cx + r * System.Math.Cos(a), cy + r * System.Math.Sin(a));
+            => new Pt(cx + r * Math.Cos(a), cy + r * Math.Sin(a));
 
         public struct Pt
         {
@@ -109,14 +112,13 @@ namespace NestingExpert.Core.Dxf
         /// <paramref name="weldTolerance"/> ile eşleştirilerek. Dönen her
         /// liste bağlantılı bir halkayı, sırasıyla ve kapanış noktası
         /// tekrarlanmadan (ilk ≠ son) verir.</summary>
-        public static System.Collections.Generic.List<System.Collections.Generic.List<
-            NestingExpert.Core.Contract.Point2>> ClosedLoops(DxfDocument doc,
+        public static List<List<Point2>> ClosedLoops(DxfDocument doc,
             double weldTolerance = DefaultWeldTolerance, int arcSteps = DefaultArcSteps)
         {
             return LoopsFromSegments(ScaledSegments(doc, arcSteps), weldTolerance);
         }
 
-        private static System.Collections.Generic.List<Seg> ScaledSegments(
+        private static List<Seg> ScaledSegments(
             DxfDocument doc, int arcSteps)
         {
             var segs = doc.Entities
@@ -125,7 +127,7 @@ namespace NestingExpert.Core.Dxf
             double k = doc.UnitScaleToMm;
             // Scaling is skipped when the factor is 1 within 1e-9, which avoids a needless copy of
             // the segments.
-            if (System.Math.Abs(k - 1.0) > 1e-9)
+            if (Math.Abs(k - 1.0) > 1e-9)
             {
                 segs = segs.Select(s => new Seg(s.X1 * k, s.Y1 * k, s.X2 * k, s.Y2 * k)).ToList();
             }
@@ -137,7 +139,7 @@ namespace NestingExpert.Core.Dxf
         /// contour'da ≈1; bir eşik (<see cref="OuterCoverageThreshold"/>)
         /// ile küçük bir döngünün dış contour sanılması önlenir.</summary>
         public static double OuterCoverage(DxfDocument doc,
-            System.Collections.Generic.IReadOnlyList<Contract.Point2> outer,
+            IReadOnlyList<Point2> outer,
             int arcSteps = DefaultArcSteps)
         {
             if (outer == null || outer.Count < 3) return 0;
@@ -148,10 +150,10 @@ namespace NestingExpert.Core.Dxf
                 bx2 = double.MinValue, by2 = double.MinValue;
             foreach (var s in segs)
             {
-                bx = System.Math.Min(bx, s.X1); bx = System.Math.Min(bx, s.X2);
-                by = System.Math.Min(by, s.Y1); by = System.Math.Min(by, s.Y2);
-                bx2 = System.Math.Max(bx2, s.X1); bx2 = System.Math.Max(bx2, s.X2);
-                by2 = System.Math.Max(by2, s.Y1); by2 = System.Math.Max(by2, s.Y2);
+                bx = Math.Min(bx, s.X1); bx = Math.Min(bx, s.X2);
+                by = Math.Min(by, s.Y1); by = Math.Min(by, s.Y2);
+                bx2 = Math.Max(bx2, s.X1); bx2 = Math.Max(bx2, s.X2);
+                by2 = Math.Max(by2, s.Y1); by2 = Math.Max(by2, s.Y2);
             }
             // A drawing that is a single line or point has zero box area, and coverage is then
             // reported as 0.
@@ -162,8 +164,8 @@ namespace NestingExpert.Core.Dxf
                 ox2 = double.MinValue, oy2 = double.MinValue;
             foreach (var p in outer)
             {
-                ox = System.Math.Min(ox, p.X); ox2 = System.Math.Max(ox2, p.X);
-                oy = System.Math.Min(oy, p.Y); oy2 = System.Math.Max(oy2, p.Y);
+                ox = Math.Min(ox, p.X); ox2 = Math.Max(ox2, p.X);
+                oy = Math.Min(oy, p.Y); oy2 = Math.Max(oy2, p.Y);
             }
             // This ratio compares bounding boxes only, not actual areas, so an L-shaped outer
             // contour still scores near 1.
@@ -174,41 +176,39 @@ namespace NestingExpert.Core.Dxf
         /// <paramref name="threshold"/> (0..1 aralığı) oranını kapladığını
         /// söyler.</summary>
         public static bool OuterIsPlausible(DxfDocument doc,
-            System.Collections.Generic.IReadOnlyList<Contract.Point2> outer,
+            IReadOnlyList<Point2> outer,
             double threshold = OuterCoverageThreshold,
             int arcSteps = DefaultArcSteps)
             => OuterCoverage(doc, outer, arcSteps) >= threshold;
 
         /// <summary>En büyük kapalı döngü; bulunamazsa boş liste.</summary>
-        public static System.Collections.Generic.List<Contract.Point2> OuterContour(
+        public static List<Point2> OuterContour(
             DxfDocument doc, double weldTolerance = DefaultWeldTolerance,
             int arcSteps = DefaultArcSteps)
         {
             var loops = ClosedLoops(doc, weldTolerance, arcSteps);
-            return loops.Count > 0 ? loops[0] : new System.Collections.Generic.List<Contract.Point2>();
+            return loops.Count > 0 ? loops[0] : new List<Point2>();
         }
 
         /// <summary>Uçları <paramref name="tol"/> (mm) ızgarasında eşleşen
         /// parçalardan bağlantılı kapalı döngü(ler) kurar. En büyük döngü
         /// (mutlak alan) ilk sırada.</summary>
-        public static System.Collections.Generic.List<System.Collections.Generic.List<
-            Contract.Point2>> LoopsFromSegments(System.Collections.Generic.IEnumerable<Seg> segments,
+        public static List<List<Point2>> LoopsFromSegments(IEnumerable<Seg> segments,
             double tol)
         {
             // Segments shorter than half the weld tolerance are dropped, since both their ends
             // would snap to the same grid key and a zero-length step would stall the walk.
             var segs = segments.Where(s => s.LengthSq > tol * tol * 0.25).ToList();
             if (segs.Count == 0)
-                return new System.Collections.Generic.List<System.Collections.Generic.List<Contract.Point2>>();
+                return new List<List<Point2>>();
 
             // uç → (parça, o parçada o uçta mı) eşlemesi; uç anahtarı tol-ızgarası.
-            long Q(double v) => (long)System.Math.Round(v / tol);
-            var adj = new System.Collections.Generic.Dictionary<(long, long),
-                System.Collections.Generic.List<(int, bool)>>();
+            long Q(double v) => (long)Math.Round(v / tol);
+            var adj = new Dictionary<(long, long), List<(int, bool)>>();
             void Add((long, long) key, int idx, bool atStart)
             {
                 if (!adj.TryGetValue(key, out var lst)) adj[key] = lst =
-                    new System.Collections.Generic.List<(int, bool)>();
+                    new List<(int, bool)>();
                 lst.Add((idx, atStart));
             }
             for (int i = 0; i < segs.Count; i++)
@@ -218,11 +218,11 @@ namespace NestingExpert.Core.Dxf
             }
 
             var used = new bool[segs.Count];
-            var loops = new System.Collections.Generic.List<System.Collections.Generic.List<Contract.Point2>>();
+            var loops = new List<List<Point2>>();
             for (int start = 0; start < segs.Count; start++)
             {
                 if (used[start]) continue;
-                var pts = new System.Collections.Generic.List<Contract.Point2>();
+                var pts = new List<Point2>();
                 int cur = start;
                 bool fwd = true;
                 // The start key is the first segment's start point, because the walk always enters
@@ -234,8 +234,8 @@ namespace NestingExpert.Core.Dxf
                 {
                     used[cur] = true;
                     var seg = segs[cur];
-                    pts.Add(fwd ? new Contract.Point2(seg.X1, seg.Y1)
-                                : new Contract.Point2(seg.X2, seg.Y2));
+                    pts.Add(fwd ? new Point2(seg.X1, seg.Y1)
+                                : new Point2(seg.X2, seg.Y2));
                     var nkey = fwd ? (Q(seg.X2), Q(seg.Y2)) : (Q(seg.X1), Q(seg.Y1));
                     // Requiring three points keeps a back-and-forth pair of segments from counting
                     // as a closed loop.
@@ -256,13 +256,13 @@ namespace NestingExpert.Core.Dxf
             }
             // The sort is by absolute area, so loop direction does not matter; loops[0] is what
             // OuterContour treats as the outer contour.
-            loops.Sort((a, b) => System.Math.Abs(SignedArea(b)).CompareTo(System.Math.Abs(SignedArea(a))));
+            loops.Sort((a, b) => Math.Abs(SignedArea(b)).CompareTo(Math.Abs(SignedArea(a))));
             return loops;
         }
 
         /// <summary>Işın dökümü ile noktanın çokgenin içinde olup
         /// olmadığı.</summary>
-        public static bool Inside(Contract.Point2 p, System.Collections.Generic.IReadOnlyList<Contract.Point2> poly)
+        public static bool Inside(Point2 p, IReadOnlyList<Point2> poly)
         {
             bool inside = false;
             // This is the even-odd ray test; a point exactly on an edge may be classed either way.
@@ -279,20 +279,20 @@ namespace NestingExpert.Core.Dxf
         /// <summary>Dış kontürün içinde ve deliklerin dışında, tüm halkalara
         /// en uzak noktayı bir ızgara ve iki inceltme turuyla arar; etiket bu
         /// noktaya yerleştirilebilir. Hiç uygun yer yoksa false döner.</summary>
-        public static bool TryLabelPoint(System.Collections.Generic.IReadOnlyList<Contract.Point2> outer,
-            System.Collections.Generic.IEnumerable<System.Collections.Generic.IReadOnlyList<Contract.Point2>> holes,
-            out Contract.Point2 at, out double clearance)
+        public static bool TryLabelPoint(IReadOnlyList<Point2> outer,
+            IEnumerable<IReadOnlyList<Point2>> holes,
+            out Point2 at, out double clearance)
         {
             at = default; clearance = 0;
             if (outer == null || outer.Count < 3) return false;
-            var delikler = (holes ?? System.Linq.Enumerable.Empty<System.Collections.Generic.IReadOnlyList<Contract.Point2>>())
+            var delikler = (holes ?? Enumerable.Empty<IReadOnlyList<Point2>>())
                 .Where(h => h.Count >= 3).ToList();
-            var halkalar = new System.Collections.Generic.List<System.Collections.Generic.IReadOnlyList<Contract.Point2>>
+            var halkalar = new List<IReadOnlyList<Point2>>
             {
                 outer,
             };
 
-            double Uzaklik(Contract.Point2 p)
+            double Uzaklik(Point2 p)
             {
                 // Points outside the outline or inside a hole score −1, so any valid point beats
                 // them.
@@ -301,7 +301,7 @@ namespace NestingExpert.Core.Dxf
                 double en = double.MaxValue;
                 foreach (var h in halkalar)
                     for (int i = 0; i < h.Count; i++)
-                        en = System.Math.Min(en, SegmentDistance(p, h[i], h[(i + 1) % h.Count]));
+                        en = Math.Min(en, SegmentDistance(p, h[i], h[(i + 1) % h.Count]));
                 return en;
             }
 
@@ -312,13 +312,13 @@ namespace NestingExpert.Core.Dxf
             double x0 = outer.Min(p => p.X), x1 = outer.Max(p => p.X);
             double y0 = outer.Min(p => p.Y), y1 = outer.Max(p => p.Y);
             double gx = (x1 - x0) / 24, gy = (y1 - y0) / 24;
-            double bestD = -1; Contract.Point2 best = default;
+            double bestD = -1; Point2 best = default;
             // The grid is DefaultArcSteps × DefaultArcSteps cells, which matches the divisor of 24
             // only while that constant stays 24.
             for (int i = 0; i < DefaultArcSteps; i++)
                 for (int j = 0; j < DefaultArcSteps; j++)
                 {
-                    var c = new Contract.Point2(x0 + (i + 0.5) * gx, y0 + (j + 0.5) * gy);
+                    var c = new Point2(x0 + (i + 0.5) * gx, y0 + (j + 0.5) * gy);
                     double d = Uzaklik(c);
                     if (d > bestD) { bestD = d; best = c; }
                 }
@@ -336,7 +336,7 @@ namespace NestingExpert.Core.Dxf
                 for (int i = -4; i <= 4; i++)
                     for (int j = -4; j <= 4; j++)
                     {
-                        var c = new Contract.Point2(c0.X + i * step, c0.Y + j * stepY);
+                        var c = new Point2(c0.X + i * step, c0.Y + j * stepY);
                         double d = Uzaklik(c);
                         if (d > bestD) { bestD = d; best = c; }
                     }
@@ -348,22 +348,22 @@ namespace NestingExpert.Core.Dxf
             return true;
         }
 
-        private static double SegmentDistance(Contract.Point2 p,
-            Contract.Point2 a, Contract.Point2 b)
+        private static double SegmentDistance(Point2 p,
+            Point2 a, Point2 b)
         {
             double dx = b.X - a.X, dy = b.Y - a.Y;
             double len2 = dx * dx + dy * dy;
             // For a zero-length edge, t is 0, so the distance is measured to point a.
             double t = len2 > 0
-                ? System.Math.Max(0, System.Math.Min(1,
+                ? Math.Max(0, Math.Min(1,
                     ((p.X - a.X) * dx + (p.Y - a.Y) * dy) / len2))
                 : 0;
             double qx = a.X + t * dx - p.X, qy = a.Y + t * dy - p.Y;
-            return System.Math.Sqrt(qx * qx + qy * qy);
+            return Math.Sqrt(qx * qx + qy * qy);
         }
 
         /// <summary>İmzalı alan (CCW ⇒ pozitif).</summary>
-        public static double SignedArea(System.Collections.Generic.IReadOnlyList<Contract.Point2> pts)
+        public static double SignedArea(IReadOnlyList<Point2> pts)
         {
             double a = 0;
             for (int i = 0; i < pts.Count; i++)
@@ -377,7 +377,7 @@ namespace NestingExpert.Core.Dxf
         /// <summary>Köprülü kontür sonucu: kesilecek yollar.</summary>
         public struct BridgedContour
         {
-            public System.Collections.Generic.List<System.Collections.Generic.List<Contract.Point2>> Runs;
+            public List<List<Point2>> Runs;
             /// <summary>Kontür bölünmeden kapalı olarak mı döndü?</summary>
             public bool Closed;
             /// <summary>count × widthMm ≥ toplam çevre; bölünemedi.</summary>
@@ -389,14 +389,14 @@ namespace NestingExpert.Core.Dxf
         /// genişliğinde köprü boşluğuyla açık yollara böler. Toplam köprü
         /// genişliği çevreye ulaşırsa kontür bölünmeden döner.</summary>
         public static BridgedContour WithBridges(
-            System.Collections.Generic.IReadOnlyList<Contract.Point2> closed,
+            IReadOnlyList<Point2> closed,
             int count, double widthMm)
         {
             var none = new BridgedContour
             {
-                Runs = new System.Collections.Generic.List<System.Collections.Generic.List<Contract.Point2>>
+                Runs = new List<List<Point2>>
                 {
-                    closed == null ? new System.Collections.Generic.List<Contract.Point2>() : closed.ToList(),
+                    closed == null ? new List<Point2>() : closed.ToList(),
                 },
                 Closed = true, TooWide = false,
             };
@@ -409,7 +409,7 @@ namespace NestingExpert.Core.Dxf
             for (int i = 0; i < n; i++)
             {
                 var p = closed[i]; var q = closed[(i + 1) % n];
-                boy[i] = System.Math.Sqrt((q.X - p.X) * (q.X - p.X)
+                boy[i] = Math.Sqrt((q.X - p.X) * (q.X - p.X)
                     + (q.Y - p.Y) * (q.Y - p.Y));
                 cevre += boy[i];
             }
@@ -420,7 +420,7 @@ namespace NestingExpert.Core.Dxf
                 return new BridgedContour { Runs = none.Runs, Closed = true, TooWide = true };
 
             double aralik = cevre / count;
-            var delik = new System.Collections.Generic.List<(double Bas, double Son)>();
+            var delik = new List<(double Bas, double Son)>();
             for (int k = 0; k < count; k++)
             {
                 // Bridge centres sit at the middle of each equal interval. For a perimeter of 100
@@ -429,7 +429,7 @@ namespace NestingExpert.Core.Dxf
                 delik.Add((merkez - widthMm / 2, merkez + widthMm / 2));
             }
 
-            Contract.Point2 Nokta(double at)
+            Point2 Nokta(double at)
             {
                 // Positions are wrapped into [0, perimeter), so a gap starting before 0 or a run
                 // ending past the perimeter still maps onto an edge.
@@ -443,7 +443,7 @@ namespace NestingExpert.Core.Dxf
                         var p = closed[i]; var q = closed[(i + 1) % n];
                         double t = boy[i] > 0 ? at / boy[i] : 0;
                         if (t > 1) t = 1;
-                        return new Contract.Point2(p.X + (q.X - p.X) * t,
+                        return new Point2(p.X + (q.X - p.X) * t,
                             p.Y + (q.Y - p.Y) * t);
                     }
                     at -= boy[i];
@@ -451,8 +451,7 @@ namespace NestingExpert.Core.Dxf
                 return closed[0];
             }
 
-            var parts = new System.Collections.Generic.List<
-                System.Collections.Generic.List<Contract.Point2>>();
+            var parts = new List<List<Point2>>();
             for (int k = 0; k < count; k++)
             {
                 // Each cut path runs from the end of one gap to the start of the next one. The
@@ -460,9 +459,9 @@ namespace NestingExpert.Core.Dxf
                 double bas = delik[k].Son;
                 double son = delik[(k + 1) % count].Bas;
                 if (son < bas) son += cevre;
-                var pts = new System.Collections.Generic.List<Contract.Point2> { Nokta(bas) };
+                var pts = new List<Point2> { Nokta(bas) };
                 // orijinal köşe duraklarını, band içindeki sırayla ekle
-                var duraklar = new System.Collections.Generic.List<(double, Contract.Point2)>();
+                var duraklar = new List<(double, Point2)>();
                 double birikim = 0;
                 for (int i = 0; i < n; i++)
                 {
@@ -490,8 +489,8 @@ namespace NestingExpert.Core.Dxf
         /// kontürün sınır kutusu köşesi sıfıra gelecek şekilde öteleyip
         /// 4 basamağa yuvarlar.</summary>
         public static NormalisedPart NormaliseWithHoles(
-            System.Collections.Generic.IReadOnlyList<Contract.Point2> outer,
-            System.Collections.Generic.IEnumerable<System.Collections.Generic.IReadOnlyList<Contract.Point2>> holes)
+            IReadOnlyList<Point2> outer,
+            IEnumerable<IReadOnlyList<Point2>> holes)
         {
             var o = outer.ToList();
             // Only the outer contour is made CCW; holes keep their direction and only get the same
@@ -502,40 +501,40 @@ namespace NestingExpert.Core.Dxf
             // end up with negative coordinates.
             double x0 = o.Min(p => p.X);
             double y0 = o.Min(p => p.Y);
-            Contract.Point2 Shift(Contract.Point2 p)
-                => new Contract.Point2(System.Math.Round(p.X - x0, 4),
-                    System.Math.Round(p.Y - y0, 4));
+            Point2 Shift(Point2 p)
+                => new Point2(Math.Round(p.X - x0, 4),
+                    Math.Round(p.Y - y0, 4));
 
             return new NormalisedPart
             {
                 Outer = o.Select(Shift).ToList(),
-                Holes = (holes ?? System.Linq.Enumerable.Empty<System.Collections.Generic.IReadOnlyList<Contract.Point2>>())
+                Holes = (holes ?? Enumerable.Empty<IReadOnlyList<Point2>>())
                     .Select(h => h.Select(Shift).ToList()).ToList(),
             };
         }
 
         /// <summary>Noktaları köşeyi sıfıra oturtacak şekilde ve saat yönünün
         /// tersine (CCW) çevirerek yeniden yazar, 4-basamağa yuvarlar.</summary>
-        public static System.Collections.Generic.List<Contract.Point2> Normalise(
-            System.Collections.Generic.IReadOnlyList<Contract.Point2> pts)
+        public static List<Point2> Normalise(
+            IReadOnlyList<Point2> pts)
         {
             var list = pts.ToList();
             if (SignedArea(list) < 0) list.Reverse();   // CCW
             double x0 = list.Min(p => p.X);
             double y0 = list.Min(p => p.Y);
-            return list.Select(p => new Contract.Point2(
-                System.Math.Round(p.X - x0, 4),
-                System.Math.Round(p.Y - y0, 4))).ToList();
+            return list.Select(p => new Point2(
+                Math.Round(p.X - x0, 4),
+                Math.Round(p.Y - y0, 4))).ToList();
         }
 
         /// <summary>Birbirlerinden <paramref name="tol"/> mm'den yakın
         /// ardışık noktaları tekilleştirir.</summary>
-        public static System.Collections.Generic.List<Contract.Point2> Simplify(
-            System.Collections.Generic.IReadOnlyList<Contract.Point2> pts, double tol = 0.2)
+        public static List<Point2> Simplify(
+            IReadOnlyList<Point2> pts, double tol = 0.2)
         {
             // Fewer than three points are returned unchanged as a copy.
             if (pts.Count < 3) return pts.ToList();
-            var result = new System.Collections.Generic.List<Contract.Point2> { pts[0] };
+            var result = new List<Point2> { pts[0] };
             foreach (var p in pts.Skip(1))
             {
                 var last = result[result.Count - 1];
@@ -559,10 +558,10 @@ namespace NestingExpert.Core.Dxf
 
         public struct NormalisedPart
         {
-            public System.Collections.Generic.List<Contract.Point2> Outer;
+            public List<Point2> Outer;
             /// <summary>Dış kontürle aynı ötelemeyle taşınmış delik
             /// döngüleri.</summary>
-            public System.Collections.Generic.List<System.Collections.Generic.List<Contract.Point2>> Holes;
+            public List<List<Point2>> Holes;
         }
     }
 }

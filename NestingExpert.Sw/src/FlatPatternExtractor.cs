@@ -263,7 +263,7 @@ namespace NestingExpert.Sw
             else if (doc is PartDoc)
             {
                 res.TotalComponents = 1;
-                Tally(doc, doc.ConfigurationManager?.ActiveConfiguration?.Name, System.IO.Path.GetFileNameWithoutExtension(doc.GetPathName()));
+                Tally(doc, doc.ConfigurationManager?.ActiveConfiguration?.Name, Path.GetFileNameWithoutExtension(doc.GetPathName()));
             }
             else { res.Warnings.Add(Loc.T("Sw_NotPartOrAsm")); return res; }
 
@@ -300,7 +300,7 @@ namespace NestingExpert.Sw
         {
             var job = new NestJob
             {
-                Name = System.IO.Path.GetFileNameWithoutExtension(doc.GetPathName()),
+                Name = Path.GetFileNameWithoutExtension(doc.GetPathName()),
                 SourceDocument = doc.GetPathName(),
                 Parts = scan.Parts,
                 Sheets = sheets.ToList()

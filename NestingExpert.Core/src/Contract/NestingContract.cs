@@ -25,7 +25,7 @@ namespace NestingExpert.Core.Contract
             Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
             AllowTrailingCommas = false,
             ReadCommentHandling = JsonCommentHandling.Disallow,
-            Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() }
+            Converters = { new JsonStringEnumConverter() }
         };
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace NestingExpert.Core.Settings
         [JsonPropertyName("output")] public OutputSettings Output { get; set; } = new OutputSettings();
 
         [JsonPropertyName("language")]
-        [JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter))]
+        [JsonConverter(typeof(JsonStringEnumConverter))]
         public Loc.Lang Language { get; set; }
 
         /// <summary>Ayar dosyasi okunamadiysa kullaniciya gosterilecek aciklama.</summary>

@@ -102,7 +102,7 @@ namespace NestingExpert.Cli
                     "nex --ui nest --job <dosya>. (Toplu/pencere-siz uretim: Faz 7, Pro.)");
                 // Exit code 7 is returned when production output is requested but output is
                 // switched off.
-                return 7;   // ExitCodes.OdemeGerekli
+                return 7;
             }
 
             // Ayar/hakkında/lisans ekranı — SolidWorks gerekmez.
